@@ -1599,7 +1599,7 @@ public sealed class AppModel
 
         {
 
-            SyncRunOutcome.Success or SyncRunOutcome.CompletedWithWarnings => SyncPhase.Completed,
+            SyncRunOutcome.Succeeded or SyncRunOutcome.SucceededWithWarnings => SyncPhase.Completed,
 
             SyncRunOutcome.Cancelled => SyncPhase.Cancelled,
 

@@ -388,7 +388,7 @@ public sealed class MainWindow : Window
         {
             case SyncSchedule.ScheduleKind.Off: return null;
             // An on-connect schedule has no time of its own to show.
-            case SyncSchedule.ScheduleKind.OnNasConnect: return Strings.Main_RunsWhenConnected;
+            case SyncSchedule.ScheduleKind.OnDriveConnection: return Strings.Main_RunsWhenConnected;
         }
         // With no scheduler, or no next run, the row shows no schedule line.
         var next = AlneRio.Shell.Scheduler.Shared?.NextRun(profile);

@@ -1,0 +1,28 @@
+namespace AlneRio.Core.FileSystem;
+
+/// <summary>How paths relate, by whole folder names rather than by characters.</summary>
+public static class PathRules
+{
+    /// <summary>
+    /// Whether <paramref name="path"/> is <paramref name="root"/> or lies below it. Compared by
+    /// whole segments: F:\Backup-old is not inside F:\Backup. Either separator is taken, and case
+    /// counts only where the system's paths are case-sensitive.
+    /// </summary>
+    public static bool IsSameOrInside(string path, string root)
+    {
+        var inner = Normalize(path);
+        var outer = Normalize(root);
+        if (inner.Length == 0 || outer.Length == 0)
+            return false;
+        var comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+        return inner.Equals(outer, comparison)
+            || inner.StartsWith(outer.EndsWith('/') ? outer : outer + "/", comparison);
+    }
+
+    /// <summary>One separator, and no trailing one but a bare root's ("/").</summary>
+    private static string Normalize(string path)
+    {
+        var text = path.Trim().Replace('\\', '/');
+        return text.Length > 1 ? text.TrimEnd('/') is { Length: > 0 } trimmed ? trimmed : "/" : text;
+    }
+}
