@@ -333,7 +333,7 @@ public sealed class UpdateNotifier
 		checkNow.VerticalAlignment = VerticalAlignment.Center;
 		// Reads the offer when clicked, not when built, so the button installs whatever is on
 		// offer at that moment.
-		updateNow = Ui.Button(LicenseStrings.Update_Now, () => { if (Available is { } u) Install(u); }, accent: true);
+		updateNow = Ui.Button(LicenseStrings.Update_Now, () => { if (Available is { } u) Install(u); }, primary: true);
 		updateNow.Margin = new Thickness(8, 0, 0, 0);
 		updateNow.VerticalAlignment = VerticalAlignment.Center;
 		updateNow.Visibility = Available is null ? Visibility.Collapsed : Visibility.Visible;

@@ -130,7 +130,7 @@ internal static class DetailViews {
             stack.Children.Add(Ui.Spacer(16));
         }
 
-        var analyze = Ui.Button(Strings.Main_Analyze, model.Analyze, "\uE721", prominent: true);
+        var analyze = Ui.Button(Strings.Main_Analyze, model.Analyze, "\uE721", primary: true);
         // Disabled while any profile runs, not only this one, since the model's busy flag is
         // shared across profiles.
         analyze.IsEnabled = profile.IsRunnable && !model.IsBusy;
@@ -479,7 +479,7 @@ internal static class DetailViews {
                 result.Errors.Count == 1 ? Strings.Detail_ErrorOne : string.Format(Strings.Detail_ErrorsCount, result.Errors.Count),
                 MessageList(result.Errors.Select(e => (e.RelativePath?.DisplayText ?? "", e.Message)).ToList(), "SystemFillColorCriticalBrush"),
                 expanded: false,
-                wordingBrushKey: "SystemFillColorCriticalBrush"));
+                brushKey: "SystemFillColorCriticalBrush"));
         }
 
         if (result.Warnings.Count > 0) {
@@ -487,7 +487,7 @@ internal static class DetailViews {
                 result.Warnings.Count == 1 ? Strings.Detail_WarningOne : string.Format(Strings.Detail_WarningsCount, result.Warnings.Count),
                 MessageList(result.Warnings.Select(w => (w.RelativePath?.DisplayText ?? SyncWarning.CategoryName(w.Category), w.Message)).ToList(), "SystemFillColorCautionBrush"),
                 expanded: false,
-                wordingBrushKey: "SystemFillColorCautionBrush"));
+                brushKey: "SystemFillColorCautionBrush"));
         }
 
         var actions = Ui.Buttons(
@@ -499,7 +499,7 @@ internal static class DetailViews {
                 try { System.Windows.Clipboard.SetText(model.CopyableSummary()); }
                 catch (System.Runtime.InteropServices.COMException) { /* the clipboard is briefly unavailable */ }
             }, "\uE8C8"),
-            Ui.Button(Strings.Detail_RunAgain, () => { model.ClearAnalysis(); model.Analyze(); }, "\uE72C", prominent: true));
+            Ui.Button(Strings.Detail_RunAgain, () => { model.ClearAnalysis(); model.Analyze(); }, "\uE72C", primary: true));
         actions.Margin = new Thickness(0, 20, 0, 0);
         stack.Children.Add(actions);
 

@@ -47,6 +47,26 @@ internal static class Ui
     public const string GlyphStop = "\uE71A";
     public const string GlyphCircle = "\uEA3A";
 
+    /// <summary>
+    /// Set while a settings page is built (<see cref="InSettingsLook"/>): rows there carry no
+    /// glyph, as the settings panel's own rows don't.
+    /// </summary>
+    [ThreadStatic] private static bool _settingsLook;
+    public static bool SettingsLook => _settingsLook;
+
+    /// <summary>The settings look until the returned scope is disposed.</summary>
+    public static IDisposable InSettingsLook()
+    {
+        var before = _settingsLook;
+        _settingsLook = true;
+        return new Scope(() => _settingsLook = before);
+    }
+
+    private sealed class Scope(Action end) : IDisposable
+    {
+        public void Dispose() => end();
+    }
+
     /// <summary>Wraps content in a scrollable page with a large title, the common top-level layout.</summary>
     public static ScrollViewer Page(string title, params UIElement[] content)
     {
@@ -145,7 +165,7 @@ internal static class Ui
     }
 
     /// <summary>One line in an aligned settings list: a title (and optional description) on the left, a control on the right.</summary>
-    public static Grid Row(string title, string description = null, UIElement control = null, string glyph = null)
+    public static Grid Row(string title, string description = null, UIElement controls = null, string glyph = null)
     {
         // MinHeight keeps rows the same height even when the title is a single short line and
         // there is no control.
@@ -155,7 +175,7 @@ internal static class Ui
 
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 10, 16, 10) };
         var titleBlock = new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap };
-        if (glyph != null)
+        if (glyph != null && !SettingsLook)
         {
             var titleRow = new StackPanel { Orientation = Orientation.Horizontal };
             // The fixed 28-pixel icon width keeps titles aligned whatever the glyph's drawn width.
@@ -172,14 +192,14 @@ internal static class Ui
         {
             // A glyph in the title takes a 28-pixel column in front of the title,
             // so the description indents to that same column.
-            text.Children.Add(Secondary(description, glyph == null ? 0 : 28, 2));
+            text.Children.Add(Secondary(description, glyph == null || SettingsLook ? 0 : 28, 2));
         }
 
         grid.Children.Add(text);
 
-        if (control != null)
+        if (controls != null)
         {
-            if (control is FrameworkElement element)
+            if (controls is FrameworkElement element)
             {
                 // The control's own margin is overwritten so that every row's control lines up 16
                 // pixels from the right edge.
@@ -194,8 +214,8 @@ internal static class Ui
                 }
             }
 
-            Grid.SetColumn(control, 1);
-            grid.Children.Add(control);
+            Grid.SetColumn(controls, 1);
+            grid.Children.Add(controls);
         }
 
         return grid;
@@ -241,9 +261,9 @@ internal static class Ui
     /// One-shot, like <see cref="Switch(bool, Action{bool})"/>: the handler is created and disposed
     /// with the control that holds it.
     /// </summary>
-    public static ComboBox Choice<T>(IEnumerable<(string Label, T Value)> items, T selected, Action<T> changed, double minWidth = 200)
+    public static ComboBox Choice<T>(IEnumerable<(string Label, T Value)> items, T selected, Action<T> changed, double width = 200)
     {
-        var box = new ComboBox { MinWidth = minWidth };
+        var box = new ComboBox { MinWidth = width };
         foreach (var (label, value) in items)
         {
             var item = new ComboBoxItem { Content = label, Tag = value };
@@ -348,8 +368,9 @@ internal static class Ui
     }
 
     /// <summary>Body text that wraps to the available width.</summary>
-    public static TextBlock Text(string text, double size = 14, bool wrap = true) =>
-        new() { Text = text, FontSize = size, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap };
+    /// <param name="inset">Indents the text as far as a card's rows, for text standing alone in a card.</param>
+    public static TextBlock Text(string text, double size = 14, bool wrap = true, bool inset = false) =>
+        new() { Text = text, FontSize = size, TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, Padding = inset ? new Thickness(16, 0, 16, 0) : new Thickness() };
 
     /// <summary>A single glyph from Segoe Fluent Icons. Null brush key leaves the theme default.</summary>
     public static TextBlock Icon(string glyph, double size = 16, string brushKey = null, double width = double.NaN)
@@ -369,7 +390,7 @@ internal static class Ui
     }
 
     /// <summary>A themed button; non-primary and optionally hosting a leading glyph.</summary>
-    public static Button Button(string title, Action click, string glyph = null, bool accent = false)
+    public static Button Button(string title, Action click, string glyph = null, bool primary = false)
     {
         var button = new Button { MinWidth = 80 };
         if (glyph == null)
@@ -387,7 +408,7 @@ internal static class Ui
             AutomationProperties.SetName(button, title);
         }
 
-        if (accent)
+        if (primary)
         {
             // Without accent the button keeps whatever implicit button style the theme supplies.
             button.SetResourceReference(FrameworkElement.StyleProperty, "AccentButtonStyle");
@@ -421,7 +442,7 @@ internal static class Ui
     /// <summary>Vertical breathing room.</summary>
     public static FrameworkElement Spacer(double height = 20) => new Border { Height = height };
 
-    public enum CalloutStyle { Info, Warning, Danger, Success }
+    public enum CalloutStyle { Info, Warning, Danger, Success, Error }
 
     /// <summary>
     /// A tinted callout: severity tint, severity glyph, bold title and secondary supporting
@@ -467,7 +488,7 @@ internal static class Ui
         // of CalloutLook.
         var tint = style switch
         {
-            CalloutStyle.Danger => "SystemFillColorCriticalBackgroundBrush",
+            CalloutStyle.Danger or CalloutStyle.Error => "SystemFillColorCriticalBackgroundBrush",
             CalloutStyle.Warning => "SystemFillColorCautionBackgroundBrush",
             CalloutStyle.Success => "SystemFillColorSuccessBackgroundBrush",
             _ => "SystemFillColorAttentionBackgroundBrush"
@@ -483,7 +504,7 @@ internal static class Ui
     public static (string Glyph, string BrushKey) CalloutLook(CalloutStyle style) =>
         style switch
         {
-            CalloutStyle.Danger => (GlyphError, "SystemFillColorCriticalBrush"),
+            CalloutStyle.Danger or CalloutStyle.Error => (GlyphError, "SystemFillColorCriticalBrush"),
             CalloutStyle.Warning => (GlyphWarning, "SystemFillColorCautionBrush"),
             CalloutStyle.Success => (GlyphSuccess, "SystemFillColorSuccessBrush"),
             _ => (GlyphInfo, "AccentTextFillColorPrimaryBrush")
