@@ -4,6 +4,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using AlneRio.Licensing;
 using AlneRio.Resources;
+using Media = System.Windows.Media;
 
 namespace AlneRio.Views;
 
