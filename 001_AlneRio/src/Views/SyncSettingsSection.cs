@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using AlneRio.Core;
 using AlneRio.Foundation;
-using AlneRio.Resources;
+using AlneRio.Core.Resources;
 using AlneRio.Shell;
 using Application = System.Windows.Application;
 using UserControl = System.Windows.Controls.UserControl;
