@@ -17,9 +17,6 @@ namespace AlneRio.Core;
 /// </summary>
 public sealed class SyncCoordinator(IFileSystem fileSystem, RunLogStore logStore, string staging)
 {
-    /// <summary>Where the runs write their logs.</summary>
-    private readonly RunLogStore _logStore = logStore;
-
     /// <summary>
     /// Reads both sides and plans the run; nothing on either side is written. Reports the phases
     /// CollectingSource, CollectingDestination, Comparing and SafetyCheck, and the scan's progress.
@@ -28,6 +25,21 @@ public sealed class SyncCoordinator(IFileSystem fileSystem, RunLogStore logStore
     /// <exception cref="OperationCanceledException"><paramref name="token"/> was cancelled.</exception>
     public Task<AnalysisOutcome> AnalyzeAsync(SyncProfile profile, Action<ScanProgress> progress, Action<SyncPhase> phase, CancellationToken token) =>
         Task.Run(() => Analyze(profile, progress, phase, token), token);
+
+    /// <summary>
+    /// Carries out the analysed plan. A cancelled run returns a result that says so; a file that
+    /// fails is an error in the result and the others go on.
+    /// </summary>
+    /// <exception cref="InvalidOperationException">The confirmation does not satisfy the analysis's decision.</exception>
+    /// <exception cref="DurabilityException">A flush that Maximum durability needs failed.</exception>
+    public Task<SyncRunResult> ExecuteAsync(AnalysisOutcome analysis, SyncProfile profile, Confirmation confirmation, Guid runId,
+        Action<TransferProgress> progress, CancellationToken token)
+    {
+        if (!confirmation.IsSatisfying(analysis.Decision))
+            throw new InvalidOperationException(Strings.Error_NotConfirmed);
+        // Not handed the token: a run cancelled before it starts still returns its result and its log.
+        return Task.Run(() => new Transfer(fileSystem, logStore, analysis.Plan, profile, runId, ProfileStaging(profile.Id), progress, token).Run());
+    }
 
     private AnalysisOutcome Analyze(SyncProfile profile, Action<ScanProgress> progress, Action<SyncPhase> phase, CancellationToken token)
     {

@@ -24,3 +24,9 @@ public sealed class SyncException(SyncError error) : Exception(error.Message)
 {
     public SyncError Error { get; } = error;
 }
+
+/// <summary>A flush that Maximum durability needs failed, so the run stops rather than go on uncertain.</summary>
+public sealed class DurabilityException(RunError error) : Exception(error.Message)
+{
+    public RunError Error { get; } = error;
+}

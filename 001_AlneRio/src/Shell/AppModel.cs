@@ -2179,6 +2179,14 @@ public sealed class AppModel
 
 
 
+    /// <summary>Whether the run OpenRunLog would open has a log to open.</summary>
+
+    public bool HasRunLog =>
+
+        (LastResult?.Id ?? SelectedProfile?.LastRunId) is { } runId && _logStore.FileToOpen(runId) is not null;
+
+
+
     public RunLogStore LogStore => _logStore;
 
 
