@@ -178,7 +178,7 @@ internal sealed class ReviewSettings(Preferences? preferences = null) : IReviewS
 		set => Settings.ReviewSent = value;
 	}
 
-	public ReviewDraft Draft
+	public ReviewDraft? Draft
 	{
 		get => Settings.ReviewDraft;
 		set => Settings.ReviewDraft = value;

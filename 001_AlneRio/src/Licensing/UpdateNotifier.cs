@@ -62,11 +62,11 @@ public sealed class UpdateNotifier
 				// Any failure is reported as a server error rather than lost: an async void method
 				// has no caller to throw to.
 				ErrorLog.Write(ex);
-				check = new UpdateCheck(UpdateStatus.InvalidRelease);
+				check = new UpdateCheck(UpdateStatus.Failed);
 			}
 			// Show reads the offer from UpdatePreferences, which CheckAsync has just written, so
 			// the notice shows the version this check found.
-			if (check.Status == UpdateStatus.UpdateAvailable)
+			if (check.Status == UpdateStatus.Available)
 			{
 				Show();
 				return;
@@ -74,7 +74,7 @@ public sealed class UpdateNotifier
 			var (title, message) = check.Status switch
 			{
 				UpdateStatus.UpToDate => (LicenseStrings.Update_UpToDateTitle, Text(LicenseStrings.Update_UpToDateText, UpdateManifest.Format(CurrentVersion))),
-				UpdateStatus.ServerUnreachable => (LicenseStrings.Update_CheckFailedTitle, LicenseStrings.Update_ErrorOffline),
+				UpdateStatus.Offline => (LicenseStrings.Update_CheckFailedTitle, LicenseStrings.Update_ErrorOffline),
 				_ => (LicenseStrings.Update_CheckFailedTitle, LicenseStrings.Update_ErrorServer),
 			};
 			await new AlertDialog(title, message, [LicenseStrings.Update_OK], 0, 0).Present(AlertDialog.ActiveWindow());
@@ -179,15 +179,15 @@ public sealed class UpdateNotifier
 		var check = await _checker.CheckAsync(CurrentVersion, ThisPC.WindowsVersion, stop);
 		// Only a real answer touches LastCheck or the stored offer: offline or a bad release keeps
 		// yesterday's offer and leaves the check due.
-		if (check.Status is not (UpdateStatus.UpdateAvailable or UpdateStatus.UpToDate))
+		if (check.Status is not (UpdateStatus.Available or UpdateStatus.UpToDate))
 			return check;                                // a non-answer leaves the offer as it stood
 		UpdatePreferences.LastCheck = Now();
 		// “Since launch” counts checks that reached an answer, whoever asked.
 		bool firstCheckSinceLaunch = !_checkedSinceLaunch;
 		_checkedSinceLaunch = true;
-		// An UpdateAvailable status without an Update falls to the else branch and clears the
+		// An Available status without an Update falls to the else branch and clears the
 		// stored offer.
-		if (check is { Status: UpdateStatus.UpdateAvailable, Update: { } update })
+		if (check is { Status: UpdateStatus.Available, Update: { } update })
 		{
 			UpdatePreferences.Available = StoredUpdate.From(update);
 			// Without a verified installer, a copy set to install at once falls through to the
@@ -369,7 +369,7 @@ public sealed class UpdateNotifier
 		catch (Exception ex)   // CheckAsync never throws; this keeps the button honest anyway
 		{
 			ErrorLog.Write(ex);
-			check = new UpdateCheck(UpdateStatus.InvalidRelease);
+			check = new UpdateCheck(UpdateStatus.Failed);
 		}
 		finally
 		{
@@ -379,15 +379,15 @@ public sealed class UpdateNotifier
 		}
 		status.Text = check.Status switch
 		{
-			UpdateStatus.UpdateAvailable => Text(LicenseStrings.Update_Available, UpdateManifest.Format(check.Update!.Version)),
+			UpdateStatus.Available => Text(LicenseStrings.Update_Available, UpdateManifest.Format(check.Update!.Version)),
 			UpdateStatus.UpToDate => Text(LicenseStrings.Update_UpToDate, UpdateManifest.Format(CurrentVersion)),
-			UpdateStatus.ServerUnreachable => LicenseStrings.Update_ErrorOffline,
+			UpdateStatus.Offline => LicenseStrings.Update_ErrorOffline,
 			_ => LicenseStrings.Update_ErrorServer,
 		};
 		// Follows the stored offer rather than this result, so a failed check keeps an earlier
 		// offer's button.
 		updateNow.Visibility = Available is null ? Visibility.Collapsed : Visibility.Visible;
-		if (check.Status == UpdateStatus.UpdateAvailable) Show();
+		if (check.Status == UpdateStatus.Available) Show();
 	}
 
 	/// <summary>

@@ -14,23 +14,7 @@ public static class Website
 {
     public static readonly Uri Home = new("https://belsarel.com/sync");
 
-    /// <summary>
-    /// Kept lowercase because the lookup lowercases culture names before comparing.
-    /// </summary>
-    private static readonly string[] Folders = ["de", "fr", "es", "it", "ja", "ko", "pt-br", "zh-hans", "zh-hant", "el"];
-
-    public static string? Folder(System.Globalization.CultureInfo culture)
-    {
-        // Walks from specific to neutral until the invariant culture ends the walk. For example,
-        // pt-BR matches pt-br directly, and de-AT misses, then matches its parent de. pt-PT misses
-        // both and gets null.
-        for (var tag = culture; tag.Name.Length > 0; tag = tag.Parent)
-        {
-            var index = Array.IndexOf(Folders, tag.Name.ToLowerInvariant());
-            if (index >= 0) return Folders[index];
-        }
-        return null;
-    }
+    public static string? Folder(System.Globalization.CultureInfo culture) => BelsarelSite.Folder(culture);
 
     /// <summary>
     /// Reads the current UI culture on every call. With no matching folder, the path starts

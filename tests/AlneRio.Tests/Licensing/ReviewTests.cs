@@ -1,0 +1,38 @@
+using System.Net;
+using AlneRio.Licensing;
+
+namespace AlneRio.Tests.Licensing;
+
+public sealed class ReviewTests
+{
+    sealed class Settings : IReviewSettings
+    {
+        public string? Install { get; set; }
+        public bool ReviewSent { get; set; }
+        public ReviewDraft? Draft { get; set; }
+    }
+
+    [Theory]
+    [InlineData(HttpStatusCode.OK, "", null)]
+    [InlineData(HttpStatusCode.UnprocessableEntity, """{"field":"name"}""", ReviewField.Name)]
+    public async Task AReviewIsSentUnderTheInstallId(HttpStatusCode status, string answer, ReviewField? refused)
+    {
+        var draft = new ReviewDraft(5, "Ana", "Keeps my photos in step.");
+        var settings = new Settings { Draft = draft };
+        var site = new Belsarel(_ => Belsarel.Answer(status, answer));
+        var reviewer = new Reviewer(new ReviewSender(new HttpClient(site)), settings, client: "sync", machine: () => "machine-guid");
+        Assert.Equal(refused, await reviewer.SendAsync(draft));
+        // Only a review taken is marked sent and drops its draft.
+        Assert.Equal(refused is null, reviewer.Sent);
+        Assert.Equal(refused is null ? null : draft, reviewer.Draft);
+        Assert.Contains(settings.Install!, Assert.Single(site.Asked).Body);
+    }
+
+    [Theory]
+    [InlineData("de-AT", "https://belsarel.com/de/sync/review#install=a%20b")]
+    [InlineData("zh-Hans-CN", "https://belsarel.com/zh-hans/sync/review#install=a%20b")]
+    [InlineData("pt-PT", "https://belsarel.com/sync/review#install=a%20b")]
+    [InlineData(null, "https://belsarel.com/sync/review#install=a%20b")]
+    public void TheWebReviewAddress(string? language, string expected)
+        => Assert.Equal(expected, WebReview.Address(WebReview.Page, language, "a b").AbsoluteUri);
+}
