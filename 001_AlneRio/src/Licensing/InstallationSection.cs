@@ -31,7 +31,7 @@ internal sealed class InstallationSection : StackPanel
 	private readonly TextBlock _copiedText;
 	private readonly DispatcherTimer _copied;
 
-	internal InstallationSection(Preferences preferences, Func<string> machine,
+	internal InstallationSection(Preferences preferences, Func<string?> machine,
 		Action<Uri> open, Action<string>? copy = null)
 	{
 		_copyText = new TextBlock { Text = Strings.Common_Copy, HorizontalAlignment = HorizontalAlignment.Center };
@@ -159,7 +159,7 @@ internal sealed class InstallationSection : StackPanel
 	}
 
 	/// <summary>The ID is a read-out; a machine the identity cannot be read on ships no installation ID.</summary>
-	private static string? Read(Preferences preferences, Func<string> machine)
+	private static string? Read(Preferences preferences, Func<string?> machine)
 	{
 		try
 		{

@@ -42,12 +42,12 @@ public static class LicenseApp
 			client: "sync",
 			machine: Machine);
 
-		SettingsWindow.UpdatesSection = Updates.SettingsSection;
+		SettingsPanelHost.UpdatesSection = Updates.SettingsSection;
 		// A factory, so each settings window builds a fresh section that reads the current
 		// preferences.
-		SettingsWindow.InstallationSection = () => new InstallationSection(
+		SettingsPanelHost.InstallationSection = () => new InstallationSection(
 			Preferences.Shared, Machine, ThisPC.Open);
-		SettingsWindow.ReviewSection = ReviewWindow.SettingsSection;
+		SettingsPanelHost.ReviewSection = ReviewWindow.SettingsSection;
 		// Assigned as a method, so the menus ask again each time and see an update that turns up
 		// later.
 		TrayIcon.ExtraItems = MenuItems;

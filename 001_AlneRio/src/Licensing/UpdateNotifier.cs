@@ -267,7 +267,8 @@ public sealed class UpdateNotifier
 			return;
 		}
 		var (title, message, buttons) = Notice(update);
-		// Button 2, Later, is the default; the cancel answer is 0, the first button.
+		// Cancel answer 2, Later, for Escape and the title bar's close, so cancelling never installs;
+		// Enter answers the default, 0, Install.
 		var dialog = _dialog = new AlertDialog(title, message, buttons, 2, 0);
 		var choice = await dialog.Present(AlertDialog.ActiveWindow());
 		// Cleared before acting on the choice, so a Show raised by the install can stand a new

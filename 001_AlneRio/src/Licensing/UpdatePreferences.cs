@@ -19,8 +19,11 @@ internal static class UpdatePreferences
 	{
 		// Anything but a stored "0", including a missing key or unreadable registry, reads as on.
 		get { string? v = Read("CheckAutomatically"); return !(v != null && v == "0"); }
-		set => Write("CheckAutomatically", value ? "1" : "0");
+		set { Write("CheckAutomatically", value ? "1" : "0"); CheckAutomaticallyChanged?.Invoke(); }
 	}
+
+	/// <summary>Raised on every write of <see cref="CheckAutomatically"/>, so settings sync sees a change made in Settings.</summary>
+	internal static event Action? CheckAutomaticallyChanged;
 
 	/// <summary>When the last check got an answer, so a later run knows whether another is due.</summary>
 	public static DateTimeOffset? LastCheck { get => ReadDate("LastCheck"); set => Write("LastCheck", value is { } v ? v.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture) : null); }
@@ -60,7 +63,7 @@ internal static class UpdatePreferences
 
 	/// <summary>The critical version whose notice last stood up, and when; read
 	/// back only when both parts are present.</summary>
-	public static (string Version, DateTimeOffset Shown)? CriticalAlert
+	public static (string Version, DateTimeOffset At)? CriticalAlert
 	{
 		// A half-written pair, such as a version whose date failed to write, reads back as no
 		// alert.
@@ -68,7 +71,7 @@ internal static class UpdatePreferences
 		set
 		{
 			Write("CriticalAlertVersion", value?.Version);
-			Write("CriticalAlertDate", value?.Shown.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture));
+			Write("CriticalAlertDate", value?.At.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture));
 		}
 	}
 

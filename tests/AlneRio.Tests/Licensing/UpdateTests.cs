@@ -83,6 +83,15 @@ public sealed class UpdateTests : IDisposable
         Assert.False(Directory.Exists(_folder));
     }
 
+    [Fact]
+    public async Task WithoutAKeyOfItsOwnTheDownloadMustBeSignedWithTheBuiltInKey()
+    {
+        // As the app downloads: no key is passed, so one made here can never pass.
+        var (data, installer, _) = Signed();
+        await Assert.ThrowsAsync<InvalidDataException>(() => Download(data, installer, null));
+        Assert.False(Directory.Exists(_folder));
+    }
+
     [Theory]
     [InlineData(false, null, 0, false, true)]  // an ordinary update never announced
     [InlineData(false, "2.0", 0, false, false)] // one announced already
@@ -111,7 +120,7 @@ public sealed class UpdateTests : IDisposable
         Assert.Null(stored.Restore(update.Version));
     }
 
-    Task<string> Download(byte[] data, UpdateInstaller installer, byte[] key)
+    Task<string> Download(byte[] data, UpdateInstaller installer, byte[]? key)
         => new UpdateDownloader(new HttpClient(new Belsarel(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(data) })), key)
             .DownloadAsync(installer, _folder);
 
