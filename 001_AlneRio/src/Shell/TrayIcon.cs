@@ -338,7 +338,7 @@ namespace AlneRio.Shell
             }
             menu.Items.Add(Separator());
             menu.Items.Add(Item(Strings.Main_Tools, "\uE90F", () => MainWindow.OpenTools?.Invoke()));
-            menu.Items.Add(Item(Strings.Main_Settings, "\uE713", () => SettingsWindow.ShowSingle()));
+            menu.Items.Add(Item(Strings.Main_Settings, "\uE713", () => SettingsPanelHost.Show()));
             menu.Items.Add(Item(Strings.Main_About, "\uE946", AboutWindow.ShowSingle));
             // The update and review entries appear only when their providers are set and return a
             // value.
