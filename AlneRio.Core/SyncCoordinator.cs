@@ -52,7 +52,6 @@ public sealed class SyncCoordinator(IFileSystem fileSystem, RunLogStore logStore
 
         phase(SyncPhase.CollectingDestination);
         var destination = scanner.Scan(destinationRoot, EndpointRole.Destination);
-        var partials = destination.Partials.Concat(scanner.StagedPartials(ProfileStaging(profile.Id), destinationRoot)).ToList();
 
         phase(SyncPhase.Comparing);
         var warnings = source.Warnings.Concat(destination.Warnings).ToList();
@@ -75,8 +74,45 @@ public sealed class SyncCoordinator(IFileSystem fileSystem, RunLogStore logStore
             RefreshedDestinationPath = destinationRoot == profile.DestinationPath ? null : destinationRoot,
             SourceVolume = sourceVolume.Identity,
             DestinationVolume = destinationVolume.Identity,
-            PartialFiles = partials.Count == 0 ? PartialFileSummary.Empty : new PartialFileSummary(partials),
+            PartialFiles = Leftovers(scanner, destination, destinationRoot, profile.Id),
         };
+    }
+
+    /// <summary>
+    /// The partial files earlier runs left for a profile, found as an analysis finds them (at its
+    /// destination and in its staging folder), without the rest of an analysis.
+    /// </summary>
+    /// <exception cref="SyncException">The destination or its drive is missing.</exception>
+    public Task<PartialFileSummary> FindPartialFilesAsync(SyncProfile profile, CancellationToken token) => Task.Run(() =>
+    {
+        var (destinationRoot, _) = Reach(profile.DestinationPath, profile.DestinationVolume);
+        var scanner = new TreeScanner(fileSystem, profile, _ => { }, token);
+        return Leftovers(scanner, scanner.Scan(destinationRoot, EndpointRole.Destination), destinationRoot, profile.Id);
+    }, token);
+
+    /// <summary>Removes partial files, except those of the run going on now (<paramref name="activeRunTag"/>); returns the ones that stay.</summary>
+    public IReadOnlyList<PartialFile> RemovePartialFiles(IEnumerable<PartialFile> files, string? activeRunTag) =>
+        files.Where(file => !Removed(file, activeRunTag)).ToList();
+
+    private bool Removed(PartialFile file, string? activeRunTag)
+    {
+        if (string.Equals(file.RunTag, activeRunTag, StringComparison.OrdinalIgnoreCase))
+            return false;
+        try
+        {
+            fileSystem.DeleteFile(file.Path);
+            return true;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return false;
+        }
+    }
+
+    private PartialFileSummary Leftovers(TreeScanner scanner, TreeScan destination, string destinationRoot, Guid profileId)
+    {
+        var partials = destination.Partials.Concat(scanner.StagedPartials(ProfileStaging(profileId), destinationRoot)).ToList();
+        return partials.Count == 0 ? PartialFileSummary.Empty : new PartialFileSummary(partials);
     }
 
     /// <summary>Where a stored folder is now, and its drive; a missing one throws what is missing.</summary>

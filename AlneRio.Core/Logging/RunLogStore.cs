@@ -12,15 +12,33 @@ namespace AlneRio.Core.Logging;
 /// </summary>
 public sealed class RunLogStore(string folder)
 {
+    private const string TimeFormat = "yyyy-MM-dd HH.mm.ss";
+
+    public string Folder => folder;
+
     /// <summary>The log of the run with <paramref name="runId"/>; null when there is none.</summary>
     public string? FileToOpen(Guid runId) =>
         Directory.Exists(folder) ? Directory.EnumerateFiles(folder, $"* {runId}.log").FirstOrDefault() : null;
+
+    /// <summary>The logs in the folder, newest first; a file named otherwise is left out.</summary>
+    public IReadOnlyList<RunLog> List() => !Directory.Exists(folder) ? []
+        : Directory.EnumerateFiles(folder, "*.log").Select(Read).OfType<RunLog>().OrderByDescending(log => log.StartedAt).ToList();
+
+    private static RunLog? Read(string file)
+    {
+        var name = Path.GetFileNameWithoutExtension(file);
+        return name.Length > 20 && DateTime.TryParseExact(name[..19], TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var startedAt)
+            && Guid.TryParse(name[20..], out var runId)
+            // The first part ends with a blank line; whatever follows it is the end part.
+            ? new RunLog(startedAt, runId, File.ReadLines(file).SkipWhile(line => line.Length > 0).Skip(1).Any(), file)
+            : null;
+    }
 
     /// <summary>Starts a run's log with what it runs; returns the file, for the rest.</summary>
     internal string Begin(Guid runId, DateTimeOffset startedAt, SyncProfile profile, SyncPlan plan)
     {
         Directory.CreateDirectory(folder);
-        var file = Path.Combine(folder, $"{startedAt.ToLocalTime().ToString("yyyy-MM-dd HH.mm.ss", CultureInfo.InvariantCulture)} {runId}.log");
+        var file = Path.Combine(folder, $"{startedAt.ToLocalTime().ToString(TimeFormat, CultureInfo.InvariantCulture)} {runId}.log");
         var summary = plan.Summary;
         File.WriteAllLines(file,
         [
@@ -60,3 +78,6 @@ public sealed class RunLogStore(string folder)
 
     private static string Format(string text, params object[] values) => string.Format(CultureInfo.CurrentCulture, text, values);
 }
+
+/// <summary>A run's log: when the run started (local time), its id, whether the run's end was written, and the file.</summary>
+public sealed record RunLog(DateTime StartedAt, Guid RunId, bool HasEnd, string File);

@@ -9,7 +9,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using AlneRio.Core.Logging;
 using AlneRio.Licensing;
 
 namespace AlneRio.Shell;
@@ -136,7 +135,6 @@ public static class SelfTest
         }
 
         Fixtures? source = null, destination = null;
-        RunLogStore? runStore = null;
         AppModel? model = null;
         string? error = null;
 
@@ -150,34 +148,30 @@ public static class SelfTest
             // files sit apart in its Source folder, so nothing from source's tree can be counted
             // as copied.
             destination = Fixtures.Create();
-            runStore = new RunLogStore(Path.Combine(Path.GetTempPath(),
-                $"alnerio-selftest-run-{Guid.NewGuid():N}.log"), createDirectory: false);
 
             Line($"source:      {source.Source}  ({source.ExpectedFileCount} files, {source.ExpectedDirectoryCount} folders, {source.ExpectedBytes} bytes)");
             Line($"destination: {destination.Destination}");
             Line("");
 
-            // The license store lives under the source fixture's root, so it is removed with that
-            // fixture's cleanup.
-            model = new AppModel(dispatcher, sessionStore: null,
-                licenseStore: new LicenseStore(source.Root));
-            model.Failed += (title, message) => error = title + ": " + message;
+            // The model's settings, logs and staging live under the source fixture's root, so they
+            // are removed with that fixture's cleanup.
+            model = AppModel.CreateDefault(dispatcher, uiTesting: true, source.Root);
+            model.ErrorRaised += (title, message) => error = title + ": " + message;
 
-            await model.Setup.UseFolderAsync(source.Source);
-            // If the phase becomes Error or the wait times out, the loop still ends. The check
+            var profile = model.AddProfile().Clone();
+            profile.SourcePath = source.Source;
+            profile.DestinationPath = destination.Destination;
+            model.Update(profile);
+            model.Analyze();
+            // If the phase becomes Failed or the wait times out, the loop still ends. The check
             // that follows then records the failure.
-            await WaitUntil(() => model.Analysis != null || model.Phase == Core.Domain.SyncPhase.Error);
-            model.RunLog = runStore;
-            Check(error == null && model.Analysis != null, $"setup computed folder sizes ({error})");
-            Check(model.Plan?.Size.TotalBytes == source.ExpectedBytes,
-                $"setup size matches the data ({model.Plan?.Size.TotalBytes} / {source.ExpectedBytes})");
+            await WaitUntil(() => model.Analysis != null || model.Phase == Core.Domain.SyncPhase.Failed);
+            Check(error == null && model.Analysis != null, $"the analysis computed folder sizes ({error})");
+            Check(model.Analysis?.Plan.Summary.BytesToTransfer == source.ExpectedBytes,
+                $"the plan's size matches the data ({model.Analysis?.Plan.Summary.BytesToTransfer} / {source.ExpectedBytes})");
 
-            await model.Setup.PrepareBackupDriveAsync(destination.Destination);
-            await WaitUntil(() => model.Analysis != null || model.Phase == Core.Domain.SyncPhase.Error);
-            Check(error == null && model.Analysis != null, $"prepared backup drives are analysed ({error})");
-
-            await model.StartSetupAsync();
-            await WaitUntil(() => model.LastResult != null || model.Phase == Core.Domain.SyncPhase.Error);
+            model.Synchronize();
+            await WaitUntil(() => model.LastResult != null || model.Phase == Core.Domain.SyncPhase.Failed);
             Check(error == null && model.LastResult != null, $"first copy completed ({error})");
             if (model.LastResult != null)
             {
