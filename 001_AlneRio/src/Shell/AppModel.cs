@@ -2189,6 +2189,9 @@ public sealed class AppModel
 
     public RunLogStore LogStore => _logStore;
 
+    /// <summary>The engine, for the tools that work on a profile's folders beside the runs.</summary>
+    public SyncCoordinator Coordinator => _coordinator;
+
 
 
     /// <summary>What can be copied: the result, errors and warnings of the last run, exactly

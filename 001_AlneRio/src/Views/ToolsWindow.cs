@@ -60,7 +60,7 @@ public sealed class ToolsWindow : Window
     ToolsWindow(AppModel model)
     {
         _model = model;
-        _coordinator = new SyncCoordinator(_fileSystem, model.LogStore, StagingFolder(model));
+        _coordinator = model.Coordinator;
         _archiveRuns = new ArchiveRuns(_fileSystem);
         SetResourceReference(StyleProperty, typeof(Window));
         Title = Strings.Tools_WindowTitle;
@@ -79,14 +79,6 @@ public sealed class ToolsWindow : Window
         };
         Build();
     }
-
-    /// <summary>
-    /// The staging folder the model's engine writes in: <see cref="AppModel.CreateDefault"/> puts it
-    /// beside the logs under a UI-testing root, and in AppInfo's place otherwise.
-    /// </summary>
-    static string StagingFolder(AppModel model) => AppModel.IsUiTesting
-        ? Path.Combine(Path.GetDirectoryName(model.LogStore.Folder)!, "staging")
-        : AppInfo.StagingFolder;
 
     /// <summary>Another profile selected gets the sections anew; the validation's report stays.</summary>
     void OnChanged()
