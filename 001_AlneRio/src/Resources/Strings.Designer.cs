@@ -1968,6 +1968,12 @@ namespace AlneRio.Resources {
             }
         }
         
+        public static string Settings_BuyCoffee {
+            get {
+                return ResourceManager.GetString("Settings_BuyCoffee", resourceCulture);
+            }
+        }
+        
         public static string Settings_CountInstallation {
             get {
                 return ResourceManager.GetString("Settings_CountInstallation", resourceCulture);
@@ -2031,6 +2037,12 @@ namespace AlneRio.Resources {
         public static string Settings_LanguageWindows {
             get {
                 return ResourceManager.GetString("Settings_LanguageWindows", resourceCulture);
+            }
+        }
+        
+        public static string Settings_Links {
+            get {
+                return ResourceManager.GetString("Settings_Links", resourceCulture);
             }
         }
         
@@ -2142,6 +2154,12 @@ namespace AlneRio.Resources {
             }
         }
         
+        public static string Settings_PrivacyHeadline {
+            get {
+                return ResourceManager.GetString("Settings_PrivacyHeadline", resourceCulture);
+            }
+        }
+        
         public static string Settings_RestartAndStop {
             get {
                 return ResourceManager.GetString("Settings_RestartAndStop", resourceCulture);
@@ -2205,6 +2223,12 @@ namespace AlneRio.Resources {
         public static string Settings_WebReview {
             get {
                 return ResourceManager.GetString("Settings_WebReview", resourceCulture);
+            }
+        }
+        
+        public static string Settings_WhatsNew {
+            get {
+                return ResourceManager.GetString("Settings_WhatsNew", resourceCulture);
             }
         }
         
