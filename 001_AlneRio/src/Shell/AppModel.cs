@@ -2179,7 +2179,18 @@ public sealed class AppModel
 
 
 
+    /// <summary>Whether the run OpenRunLog would open has a log to open.</summary>
+
+    public bool HasRunLog =>
+
+        (LastResult?.Id ?? SelectedProfile?.LastRunId) is { } runId && _logStore.FileToOpen(runId) is not null;
+
+
+
     public RunLogStore LogStore => _logStore;
+
+    /// <summary>The engine, for the tools that work on a profile's folders beside the runs.</summary>
+    public SyncCoordinator Coordinator => _coordinator;
 
 
 
