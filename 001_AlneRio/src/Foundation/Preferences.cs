@@ -24,8 +24,11 @@ public sealed class Preferences : INotifyPropertyChanged, ISettingsSyncPreferenc
     /// <summary>The preferences every part of the app shares, read from the settings folder on first use.</summary>
     public static Preferences Shared => s_shared ??= Load(s_folder ?? AppInfo.SettingsFolder);
 
-    /// <summary>Keeps the preferences in another folder; the closing check calls it before anything reads them.</summary>
-    public static void UseFolder(string folder) => s_folder = folder;
+    /// <summary>
+    /// Keeps the preferences in another folder, as the closing check does. Preferences read before
+    /// (the start applies the language first) are let go, so nothing is written to the old folder.
+    /// </summary>
+    public static void UseFolder(string folder) => (s_folder, s_shared) = (folder, null);
 
     /// <summary>What is stored, with its defaults: a missing file, or a value the file lacks, reads as these.</summary>
     sealed class Values
