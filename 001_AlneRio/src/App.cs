@@ -47,13 +47,14 @@ public sealed class App : Application
             return app.Run();
         }
 
-        AppLanguage.Apply();
         Theme.Install();
         if (option == "--closing-check" && args.Length > 2)
         {
             app.Startup += (_, _) => ClosingCheck.Start(app, args[1], args[2]);
             return app.Run();
         }
+        // Once, before any window: a language chosen later takes effect at the next start.
+        AppLanguage.Apply();
 
         var uiTesting = option == "--ui-testing";
         Mutex? single = null;
@@ -94,9 +95,9 @@ public sealed class App : Application
 
         var model = AppModel.CreateDefault(Dispatcher, uiTesting, uiTestingRoot);
         model.LoadProfiles();
-        model.Confirm = analysis => ConfirmationWindow.Ask(MainWindow.IsOpen ? MainWindow.Shared : null, analysis);
+        model.Confirm = analysis => ConfirmationWindow.Ask(Views.MainWindow.IsOpen ? Views.MainWindow.Shared : null, analysis);
         model.ErrorRaised += (title, message) =>
-            MessageDialog.Show(MainWindow.IsOpen ? MainWindow.Shared : null, message, title, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
+            MessageDialog.Show(Views.MainWindow.IsOpen ? Views.MainWindow.Shared : null, message, title, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
         model.RunEnded += succeeded =>
         {
             if (Preferences.Shared.PlaySounds)
@@ -109,9 +110,9 @@ public sealed class App : Application
         LicenseApp.Start(model, installUpdateNow);
         // After the profiles have loaded, since settings sync takes the ids it finds as known.
         FolderSettings.Start(model);
-        MainWindow.OpenTools = ToolsWindow.ShowSingle;
+        Views.MainWindow.OpenTools = ToolsWindow.ShowSingle;
         AboutView.OpenTools = ToolsWindow.ShowSingle;
-        MainWindow.ShowSingle();
+        Views.MainWindow.ShowSingle();
 
         if (!uiTesting)
         {
@@ -120,7 +121,7 @@ public sealed class App : Application
             new Thread(() =>
             {
                 while (show.WaitOne())
-                    Dispatcher.BeginInvoke((Action)MainWindow.ShowSingle);
+                    Dispatcher.BeginInvoke((Action)Views.MainWindow.ShowSingle);
             })
             { IsBackground = true, Name = "Second launch" }.Start();
         }
