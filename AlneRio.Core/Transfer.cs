@@ -334,7 +334,7 @@ internal sealed class Transfer
     {
         if (_archiveRun is not null)
             return _archiveRun;
-        var name = Path.Combine(_plan.DestinationRoot, TreeScanner.ArchiveFolderName, _startedAt.ToLocalTime().ToString("yyyy-MM-dd HH.mm.ss", CultureInfo.InvariantCulture));
+        var name = Path.Combine(_plan.DestinationRoot, TreeScanner.ArchiveFolderName, _startedAt.ToLocalTime().ToString(RunLogStore.TimeFormat, CultureInfo.InvariantCulture));
         var folder = name;
         for (var n = 2; _fileSystem.IsDirectory(folder); n++)
             folder = $"{name} ({n})";

@@ -1,6 +1,7 @@
 using System.Globalization;
 using AlneRio.Core.Analysis;
 using AlneRio.Core.FileSystem;
+using AlneRio.Core.Logging;
 
 namespace AlneRio.Core.Containers;
 
@@ -52,7 +53,7 @@ public sealed class ArchiveRuns(IFileSystem fileSystem)
 
     /// <summary>A second run in the same second gets " (2)" after the time, so only the first 19 characters are read.</summary>
     private static DateTime? DateOf(string name) =>
-        name.Length >= 19 && DateTime.TryParseExact(name[..19], "yyyy-MM-dd HH.mm.ss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var date)
+        name.Length >= 19 && DateTime.TryParseExact(name[..19], RunLogStore.TimeFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var date)
             ? date : null;
 
     /// <summary>The files and folders below <paramref name="folder"/>, and the files' bytes.</summary>

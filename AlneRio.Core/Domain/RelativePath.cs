@@ -17,6 +17,4 @@ public sealed record RelativePath(string Value)
 
     /// <summary>The path on this system's file system under <paramref name="root"/>.</summary>
     public string Under(string root) => Path.Combine(root, Value.Replace('/', Path.DirectorySeparatorChar));
-
-    public override string ToString() => Value;
 }

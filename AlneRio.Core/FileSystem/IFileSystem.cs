@@ -2,10 +2,7 @@ using AlneRio.Core.Domain;
 
 namespace AlneRio.Core.FileSystem;
 
-/// <summary>
-/// The file operations the analysis and the transfer stand on, each a thin step, so that a test
-/// can hand the engine a file system of its own.
-/// </summary>
+/// <summary>The file operations the analysis and the transfer stand on, each a thin step.</summary>
 /// <remarks>Failures surface as the IOException, UnauthorizedAccessException or ArgumentException the system gives.</remarks>
 public interface IFileSystem
 {

@@ -12,7 +12,8 @@ namespace AlneRio.Core.Logging;
 /// </summary>
 public sealed class RunLogStore(string folder)
 {
-    private const string TimeFormat = "yyyy-MM-dd HH.mm.ss";
+    /// <summary>A run's local start time in the names of its log and its archive folder.</summary>
+    internal const string TimeFormat = "yyyy-MM-dd HH.mm.ss";
 
     public string Folder => folder;
 
