@@ -20,7 +20,7 @@ public class TransferTests
     private static bool AnyPartial(string root) => Files(root).Any(path => PartialFileNaming.IsPartialName(Path.GetFileName(path)));
 
     [Fact]
-    public async Task A_tree_with_accented_and_Japanese_names_is_copied_byte_for_byte_verified_and_logged()
+    public async Task A_tree_with_accented_and_Japanese_names_is_copied_byte_for_byte_verified_flushed_and_logged()
     {
         using var folders = new SyncFolders();
         var big = new byte[3 * 1024 * 1024 + 17];
@@ -31,6 +31,7 @@ public class TransferTests
         Directory.CreateDirectory(Path.Combine(folders.Source, "empty"));
         var profile = folders.Profile();
         profile.Verification = VerificationMode.Sha256;
+        profile.Durability = DurabilityMode.Maximum;
         var runId = Guid.NewGuid();
 
         var result = await folders.Coordinator.ExecuteAsync(await folders.AnalyzeAsync(profile), profile,
@@ -43,6 +44,9 @@ public class TransferTests
         Assert.All(Files(folders.Source), path => Assert.Equal(File.ReadAllBytes(Path.Combine(folders.Source, path)), File.ReadAllBytes(Path.Combine(folders.Destination, path))));
         Assert.True(Directory.Exists(Path.Combine(folders.Destination, "empty")));
         Assert.False(AnyPartial(folders.Root));
+        Assert.True(result.Durability.IsFullyDurable);
+        // The copies keep their times, so the next analysis finds nothing to do.
+        Assert.False((await folders.AnalyzeAsync(profile)).Plan.Summary.HasWork);
         var log = new RunLogStore(Path.Combine(folders.Root, "logs")).FileToOpen(runId);
         Assert.NotNull(log);
         Assert.Contains(result.Headline, File.ReadAllText(log));

@@ -106,6 +106,18 @@ public sealed class UpdateTests : IDisposable
             critical && shown is not null ? (shown, now.AddHours(-hoursAgo)) : null, firstCheck, now));
     }
 
+    [Theory]
+    [InlineData(false, 1, null, true)]   // the first check since launch, an hour after the last
+    [InlineData(true, 23, null, false)]  // then once a day
+    [InlineData(true, 24, null, true)]
+    [InlineData(false, 48, 0.5, false)]  // but never within the hour after an attempt
+    public void TheDailyCheckGate(bool checkedSinceLaunch, int hoursSinceCheck, double? hoursSinceAttempt, bool expected)
+    {
+        var now = DateTimeOffset.UtcNow;
+        Assert.Equal(expected, UpdateManifest.IsCheckDue(checkedSinceLaunch, now.AddHours(-hoursSinceCheck),
+            hoursSinceAttempt is { } hours ? now.AddHours(-hours) : null, now));
+    }
+
     [Fact]
     public void AStoredUpdateReadsBack()
     {
