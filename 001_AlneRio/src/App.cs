@@ -94,7 +94,6 @@ public sealed class App : Application
         AppDomain.CurrentDomain.UnhandledException += (_, e) => { if (e.ExceptionObject is Exception exception) ErrorLog.Write(exception); };
 
         var model = AppModel.CreateDefault(Dispatcher, uiTesting, uiTestingRoot);
-        model.LoadProfiles();
         model.Confirm = analysis => ConfirmationWindow.Ask(Views.MainWindow.IsOpen ? Views.MainWindow.Shared : null, analysis);
         model.ErrorRaised += (title, message) =>
             MessageDialog.Show(Views.MainWindow.IsOpen ? Views.MainWindow.Shared : null, message, title, MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.OK);
@@ -103,6 +102,8 @@ public sealed class App : Application
             if (Preferences.Shared.PlaySounds)
                 (succeeded ? SystemSounds.Asterisk : SystemSounds.Hand).Play();
         };
+        // After ErrorRaised has its dialog, so profiles that can't be read are reported.
+        model.LoadProfiles();
 
         s_tray = new TrayIcon(model);
         Scheduler.Start(model, new Notifier(s_tray));
@@ -174,7 +175,12 @@ public sealed class App : Application
         s_tray?.Dispose();
         foreach (var window in Current.Windows.OfType<Window>().ToList())
             window.CloseSafely();
-        Current.Shutdown();
+        // The shutdown closes every window left, and a window still inside its Closing handler
+        // (the prompt the quit came from) would make that throw: the shutdown waits for it.
+        if (Current.Windows.OfType<Window>().FirstOrDefault(WindowClosing.IsClosingOrClosed) is { } closing)
+            closing.WhenSettled(Current.Shutdown);
+        else
+            Current.Shutdown();
     }
 
     /// <summary>Quits, then starts a new copy once this one has ended.</summary>

@@ -394,6 +394,9 @@ public sealed class AppModel
 
             staging = Path.Combine(root, "staging");
 
+            // The preferences as well, so a test run neither reads nor changes this user's own.
+            Preferences.UseFolder(settings);
+
         }
 
 
