@@ -28,7 +28,8 @@ public sealed class InstallCounter(HttpClient http, IInstallCountSettings settin
             || Installation.IdFor(Client, machine, settings) is not { } install)
             return;
         var count = new { client = Client, install, version = UpdateManifest.Format(app), windows = windows.ToString() };
-        using var response = await http.PostAsync(Address, JsonContent.Create(count), cancel).ConfigureAwait(false);
+        // Back on the caller's thread, where the settings written below live.
+        using var response = await http.PostAsync(Address, JsonContent.Create(count), cancel);
         response.EnsureSuccessStatusCode();
         settings.LastSentDay = today;
     }

@@ -24,7 +24,8 @@ public sealed class Reviewer(ReviewSender sender, IReviewSettings settings, stri
     {
         var install = Installation.IdFor(client, machine, settings)
             ?? throw new InvalidOperationException("This install has no identifier to send a review under.");
-        var refused = await sender.SendAsync(client, install, review, cancel).ConfigureAwait(false);
+        // Back on the caller's thread, where the settings written below live.
+        var refused = await sender.SendAsync(client, install, review, cancel);
         if (refused is null)
         {
             settings.ReviewSent = true;

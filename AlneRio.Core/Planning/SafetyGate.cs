@@ -53,12 +53,11 @@ public static class SafetyGate
         var typed = summary.ItemsToArchive > thresholds.MaxItemsBeforeWarning
             || destinationItems > 0 && (double)summary.ItemsToArchive / destinationItems > thresholds.MaxFractionBeforeWarning
             || summary.BytesToArchive > thresholds.MaxBytesBeforeWarning;
-        if (summary.ItemsToArchive > 0)
-        {
-            var detail = Format(Strings.Safety_ArchiveDetail, ByteFormatter.Format(summary.BytesToArchive), TreeScanner.ArchiveFolderName);
-            concerns.Add(new Concern("archive", typed ? Severity.Error : Severity.Warning, Format(Strings.Safety_ArchiveTitle, summary.ItemsToArchive),
-                typed ? detail + " " + Strings.Safety_ArchiveLimit : detail));
-        }
+        // Archiving within the thresholds goes ahead unasked, as their name says: only past them is
+        // it a concern, and then the word must be typed.
+        if (typed)
+            concerns.Add(new Concern("archive", Severity.Error, Format(Strings.Safety_ArchiveTitle, summary.ItemsToArchive),
+                Format(Strings.Safety_ArchiveDetail, ByteFormatter.Format(summary.BytesToArchive), TreeScanner.ArchiveFolderName) + " " + Strings.Safety_ArchiveLimit));
         return new SafetyDecision(blockers, concerns, typed);
     }
 

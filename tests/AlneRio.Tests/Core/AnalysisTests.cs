@@ -99,7 +99,7 @@ public class AnalysisTests
     }
 
     [Fact]
-    public async Task Archiving_a_large_share_asks_for_the_typed_word_and_every_concern()
+    public async Task Archiving_past_a_threshold_asks_for_the_typed_word_and_every_concern()
     {
         using var folders = new SyncFolders();
         SyncFolders.Write(folders.Source, "a.txt", "a");
@@ -113,6 +113,11 @@ public class AnalysisTests
         Assert.True(new SyncCoordinator.Confirmation(acknowledged, " archive ").IsSatisfying(decision));
         Assert.False(new SyncCoordinator.Confirmation(acknowledged, "").IsSatisfying(decision));
         Assert.False(new SyncCoordinator.Confirmation(new HashSet<string>(), "ARCHIVE").IsSatisfying(decision));
+
+        // Within the thresholds the same archiving goes ahead unasked.
+        var lenient = folders.Profile(SyncMode.Mirror);
+        lenient.SafetyThresholds = new() { MaxFractionBeforeWarning = 1 };
+        Assert.False((await folders.AnalyzeAsync(lenient)).Decision.RequiresConfirmation);
     }
 
     [Fact]
