@@ -1,7 +1,4 @@
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
 using AlneRio.Resources;
 
 namespace AlneRio.Foundation;
@@ -55,11 +52,16 @@ public sealed record MessageDialog(string Title, string Text, MessageBoxImage Ic
         return Show(owner, Question(title, text, icon, defaultResult, cancel, buttons), icon);
     }
 
-    /// <summary>Shows the question modally, with the given icon, and returns the chosen button's result.</summary>
+    /// <summary>
+    /// Shows the question modally as the app's notice (<see cref="Licensing.AlertDialog"/>), which
+    /// carries the app's mark in place of the icon, and returns the chosen button's result.
+    /// </summary>
     public static MessageBoxResult Show(Window? owner, MessageDialog dialog, MessageBoxImage icon)
     {
         if (Answer is { } answer) return answer(owner, dialog);
-        var prompt = new Prompt(dialog, icon);
+        var results = dialog.Buttons.Select(b => b.Result).ToList();
+        var prompt = new Licensing.AlertDialog(dialog.Title, dialog.Text, dialog.Buttons.Select(b => b.Label).ToList(),
+            results.IndexOf(dialog.CancelResult), Math.Max(0, results.IndexOf(dialog.DefaultResult)));
         // A hidden, minimized or closing owner would hide or misplace the prompt, so it then
         // stands alone, on top and in the taskbar.
         if (owner is { IsVisible: true } && owner.WindowState != WindowState.Minimized && !owner.IsClosingOrClosed())
@@ -73,76 +75,7 @@ public sealed record MessageDialog(string Title, string Text, MessageBoxImage Ic
             prompt.ShowInTaskbar = true;
         }
         prompt.ShowDialog();
-        return prompt.Result;
-    }
-
-    /// <summary>The window itself, laid out like the update notices.</summary>
-    sealed class Prompt : Window
-    {
-        public MessageBoxResult Result { get; private set; }
-
-        public Prompt(MessageDialog dialog, MessageBoxImage icon)
-        {
-            SetResourceReference(StyleProperty, typeof(Window));
-            Title = "AlneRio";
-            SizeToContent = SizeToContent.WidthAndHeight;
-            ResizeMode = ResizeMode.NoResize;
-            ShowInTaskbar = false;
-            WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            // Stays unless a button is clicked, so Escape and the title bar's close both cancel.
-            Result = dialog.CancelResult;
-            PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { e.Handled = true; Close(); } };
-
-            var grid = new Grid { Margin = new Thickness(24, 22, 24, 22) };
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            grid.ColumnDefinitions.Add(new ColumnDefinition());
-            if (Glyph(icon) is (var glyph, var brush))
-            {
-                var mark = new TextBlock { Text = glyph, FontSize = 28, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(0, 2, 18, 0) };
-                mark.SetResourceReference(StyleProperty, "Icon");
-                mark.SetResourceReference(TextBlock.ForegroundProperty, brush);
-                grid.Children.Add(mark);
-            }
-            var message = new StackPanel { MaxWidth = 420, MinWidth = 280 };
-            message.Children.Add(new TextBlock { Text = dialog.Title, FontSize = 18, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-            if (dialog.Text.Length > 0)
-                message.Children.Add(new TextBlock { Text = dialog.Text, FontSize = 14, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) });
-            Grid.SetColumn(message, 1);
-            grid.Children.Add(message);
-
-            var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-            // With no button matching the default result, Enter presses the first.
-            var preferred = dialog.Buttons.Any(b => b.Result == dialog.DefaultResult) ? dialog.DefaultResult : dialog.Buttons.FirstOrDefault().Result;
-            foreach (var (label, result) in dialog.Buttons)
-            {
-                var button = new Button { Content = label, MinWidth = 96, Margin = new Thickness(8, 0, 0, 0), IsDefault = result == preferred };
-                // The accent marks the suggested action, never the way out.
-                if (result == preferred && result != dialog.CancelResult)
-                    button.SetResourceReference(StyleProperty, "AccentButtonStyle");
-                button.Click += (_, _) => { Result = result; Close(); };
-                row.Children.Add(button);
-            }
-            var buttonBar = new Border
-            {
-                Child = row,
-                Padding = new Thickness(24, 16, 24, 16),
-                Background = new SolidColorBrush(Color.FromArgb(18, 128, 128, 128))
-            };
-
-            var layout = new DockPanel();
-            DockPanel.SetDock(buttonBar, Dock.Bottom);
-            layout.Children.Add(buttonBar);
-            layout.Children.Add(grid);
-            Content = layout;
-        }
-
-        static (string Glyph, string BrushKey)? Glyph(MessageBoxImage icon) => icon switch
-        {
-            MessageBoxImage.Warning => ("\uE7BA", "SystemFillColorCautionBrush"),
-            MessageBoxImage.Error => ("\uEA39", "SystemFillColorCriticalBrush"),
-            MessageBoxImage.Question => ("\uE9CE", "AccentTextFillColorPrimaryBrush"),
-            MessageBoxImage.Information => ("\uE946", "AccentTextFillColorPrimaryBrush"),
-            _ => null,
-        };
+        // The title bar's close reports the cancel index, or -1 where the cancel result has no button.
+        return prompt.Choice.Result is var index && index >= 0 ? results[index] : dialog.CancelResult;
     }
 }
