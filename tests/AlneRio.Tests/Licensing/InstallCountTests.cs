@@ -18,7 +18,7 @@ public sealed class InstallCountTests
         => new InstallCounter(new HttpClient(site), _settings, machine: () => "machine-guid").SendIfDueAsync(new Version(1, 2), new Version(10, 0, 22631));
 
     [Fact]
-    public async Task SentOnceADayUnderTheInstallId()
+    public async Task Sent_once_a_day_under_the_install_id()
     {
         var site = new Belsarel(_ => Belsarel.Answer(HttpStatusCode.OK));
         await Send(site);
@@ -33,7 +33,7 @@ public sealed class InstallCountTests
     }
 
     [Fact]
-    public async Task NotSentWhileDisabled()
+    public async Task Not_sent_while_disabled()
     {
         var site = new Belsarel(_ => Belsarel.Answer(HttpStatusCode.OK));
         _settings.Enabled = false;
@@ -42,7 +42,7 @@ public sealed class InstallCountTests
     }
 
     [Fact]
-    public async Task AFailedSendIsNotRecorded()
+    public async Task A_failed_send_is_not_recorded()
     {
         await Assert.ThrowsAsync<HttpRequestException>(() => Send(new Belsarel(_ => Belsarel.Answer(HttpStatusCode.ServiceUnavailable))));
         Assert.Null(_settings.LastSentDay);

@@ -15,7 +15,7 @@ public sealed class ReviewTests
     [Theory]
     [InlineData(HttpStatusCode.OK, "", null)]
     [InlineData(HttpStatusCode.UnprocessableEntity, """{"field":"name"}""", ReviewField.Name)]
-    public async Task AReviewIsSentUnderTheInstallId(HttpStatusCode status, string answer, ReviewField? refused)
+    public async Task A_review_is_sent_under_the_install_id(HttpStatusCode status, string answer, ReviewField? refused)
     {
         var draft = new ReviewDraft(5, "Ana", "Keeps my photos in step.");
         var settings = new Settings { Draft = draft };
@@ -31,7 +31,7 @@ public sealed class ReviewTests
     [Theory]
     [InlineData("machine-guid")]
     [InlineData(null)]
-    public async Task AFailedSendKeepsTheDraftForALaterTry(string? machine)
+    public async Task A_failed_send_keeps_the_draft_for_a_later_try(string? machine)
     {
         // A server error, or a PC with no identity to form an installation ID from.
         var draft = new ReviewDraft(4, "Ana", "Keeps my photos in step.");
@@ -49,6 +49,6 @@ public sealed class ReviewTests
     [InlineData("zh-Hans-CN", "https://belsarel.com/zh-hans/sync/review#install=a%20b")]
     [InlineData("pt-PT", "https://belsarel.com/sync/review#install=a%20b")]
     [InlineData(null, "https://belsarel.com/sync/review#install=a%20b")]
-    public void TheWebReviewAddress(string? language, string expected)
+    public void The_web_review_address(string? language, string expected)
         => Assert.Equal(expected, WebReview.Address(WebReview.Page, language, "a b").AbsoluteUri);
 }

@@ -25,7 +25,7 @@ public sealed class UpdateTests : IDisposable
     static Task<UpdateCheck> Check(Belsarel site) => new UpdateChecker(new HttpClient(site)).CheckAsync(Current, Windows);
 
     [Fact]
-    public async Task TheServersAnswerIsTakenWithItsInstaller()
+    public async Task The_servers_answer_is_taken_with_its_installer()
     {
         var site = new Belsarel(_ => Belsarel.Answer(HttpStatusCode.OK, Newer));
         var check = await Check(site);
@@ -39,7 +39,7 @@ public sealed class UpdateTests : IDisposable
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
-    public async Task ThePublishedManifestStandsInForTheServer(bool offline)
+    public async Task The_published_manifest_stands_in_for_the_server(bool offline)
     {
         var site = new Belsarel(request => request.RequestUri == UpdateManifest.Address ? Belsarel.Answer(HttpStatusCode.OK, Newer)
             : offline ? throw new HttpRequestException("no connection") : Belsarel.Answer(HttpStatusCode.InternalServerError));
@@ -48,7 +48,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task OfflineWhenNeitherAnswers()
+    public async Task Offline_when_neither_answers()
         => Assert.Equal(UpdateStatus.Offline, (await Check(new Belsarel(_ => throw new HttpRequestException("no connection")))).Status);
 
     [Theory]
@@ -56,11 +56,11 @@ public sealed class UpdateTests : IDisposable
     [InlineData("""{"version":"2.0","minimum_os":"10.0.26100"}""", UpdateStatus.UpToDate)]
     [InlineData("""{"version":"soon"}""", UpdateStatus.Failed)]
     [InlineData("<html>", UpdateStatus.Failed)]
-    public async Task TheManifestDecides(string manifest, UpdateStatus expected)
+    public async Task The_manifest_decides(string manifest, UpdateStatus expected)
         => Assert.Equal(expected, (await Check(new Belsarel(_ => Belsarel.Answer(HttpStatusCode.OK, manifest)))).Status);
 
     [Fact]
-    public async Task TheDownloadIsKeptWhenLengthChecksumAndSignatureMatch()
+    public async Task The_download_is_kept_when_length_checksum_and_signature_match()
     {
         var (data, installer, key) = Signed();
         var path = await Download(data, installer, key);
@@ -72,7 +72,7 @@ public sealed class UpdateTests : IDisposable
     [InlineData("byte")]
     [InlineData("length")]
     [InlineData("key")]
-    public async Task AChangedDownloadIsRefusedAndNothingWritten(string change)
+    public async Task A_changed_download_is_refused_and_nothing_written(string change)
     {
         var (data, installer, key) = Signed();
         if (change == "byte")
@@ -84,7 +84,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task WithoutAKeyOfItsOwnTheDownloadMustBeSignedWithTheBuiltInKey()
+    public async Task Without_a_key_of_its_own_the_download_must_be_signed_with_the_built_in_key()
     {
         // As the app downloads: no key is passed, so one made here can never pass.
         var (data, installer, _) = Signed();
@@ -99,7 +99,7 @@ public sealed class UpdateTests : IDisposable
     [InlineData(true, "2.0", 5, false, true)]   // and five hours ago
     [InlineData(true, "2.0", 1, true, true)]    // an hour ago, but this is the first check since launch
     [InlineData(true, "1.5", 1, false, true)]   // an older critical one alerted an hour ago
-    public void TheAnnouncementRule(bool critical, string? shown, int hoursAgo, bool firstCheck, bool expected)
+    public void The_announcement_rule(bool critical, string? shown, int hoursAgo, bool firstCheck, bool expected)
     {
         var now = DateTimeOffset.UtcNow;
         Assert.Equal(expected, UpdateAnnouncement.ShouldAnnounce("2.0", critical, shown,
@@ -111,7 +111,7 @@ public sealed class UpdateTests : IDisposable
     [InlineData(true, 23, null, false)]  // then once a day
     [InlineData(true, 24, null, true)]
     [InlineData(false, 48, 0.5, false)]  // but never within the hour after an attempt
-    public void TheDailyCheckGate(bool checkedSinceLaunch, int hoursSinceCheck, double? hoursSinceAttempt, bool expected)
+    public void The_daily_check_gate(bool checkedSinceLaunch, int hoursSinceCheck, double? hoursSinceAttempt, bool expected)
     {
         var now = DateTimeOffset.UtcNow;
         Assert.Equal(expected, UpdateManifest.IsCheckDue(checkedSinceLaunch, now.AddHours(-hoursSinceCheck),
@@ -119,7 +119,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public void AStoredUpdateReadsBack()
+    public void A_stored_update_reads_back()
     {
         var installer = new UpdateInstaller(new Uri("https://belsarel.com/downloads/AlneRio-Setup-2.0.1.exe"), 3, "abcd", [1, 2, 3]);
         var update = new UpdateInfo(new Version(2, 0, 1, 0), UpdateManifest.DefaultDownload, new Uri("https://belsarel.com/sync/whats-new#2.0.1"), installer, true);
