@@ -6,7 +6,7 @@ namespace AlneRio.Core.Persistence;
 /// Replaces a file whole: the text goes to a temporary file beside it, which then takes the file's
 /// name, so a crash or a power cut in the middle leaves the old file as it was.
 /// </summary>
-internal static class AtomicFile
+public static class AtomicFile
 {
     public static void Write(string path, string text)
     {

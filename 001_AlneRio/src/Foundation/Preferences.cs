@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using AlneRio.Core;
 using AlneRio.Core.Domain;
+using AlneRio.Core.Persistence;
 using AlneRio.Licensing;
 
 namespace AlneRio.Foundation;
@@ -173,12 +174,10 @@ public sealed class Preferences : INotifyPropertyChanged, ISettingsSyncPreferenc
     /// </summary>
     void Save()
     {
-        var temporary = _file + ".tmp";
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-            File.WriteAllText(temporary, JsonSerializer.Serialize(_values, Json));
-            File.Move(temporary, _file, overwrite: true);
+            AtomicFile.Write(_file, JsonSerializer.Serialize(_values, Json));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
