@@ -134,7 +134,7 @@ public sealed class SyncCoordinator(IFileSystem fileSystem, RunLogStore logStore
             var existing = Path.GetFullPath(folder);
             while (!fileSystem.IsDirectory(existing))
                 existing = Path.GetDirectoryName(existing) ?? throw new DirectoryNotFoundException(folder);
-            return PlanBuilder.PathComparer.Equals(fileSystem.VolumeInfo(existing).Root, volume.Root);
+            return PathRules.Comparer.Equals(fileSystem.VolumeInfo(existing).Root, volume.Root);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
         {

@@ -71,7 +71,7 @@ internal sealed class Transfer
         _filesPlanned = plan.Summary.FilesToCopy + plan.Summary.FilesToUpdate;
         _filesSkipped = plan.Actions.Count(action => action.Type is SyncActionType.Skipped or SyncActionType.TooLarge && !action.IsFolder);
         var updated = plan.Actions.Where(action => action.Type == SyncActionType.UpdateSession).Select(action => action.RelativePath.Value);
-        _replaced = plan.DestructiveActions.Select(action => action.RelativePath.Value).Intersect(updated, PlanBuilder.PathComparer).ToHashSet(PlanBuilder.PathComparer);
+        _replaced = plan.DestructiveActions.Select(action => action.RelativePath.Value).Intersect(updated, PathRules.Comparer).ToHashSet(PathRules.Comparer);
     }
 
     public SyncRunResult Run()

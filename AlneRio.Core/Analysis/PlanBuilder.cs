@@ -1,4 +1,5 @@
 using AlneRio.Core.Domain;
+using AlneRio.Core.FileSystem;
 using AlneRio.Core.Resources;
 
 namespace AlneRio.Core.Analysis;
@@ -9,10 +10,6 @@ internal static class PlanBuilder
     /// <summary>FAT keeps write times to two seconds, so times closer than that are the same time.</summary>
     private static readonly TimeSpan TimeTolerance = TimeSpan.FromSeconds(2);
 
-    /// <summary>Paths match as the system's file names do: without case on Windows and macOS.</summary>
-    public static StringComparer PathComparer { get; } =
-        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
-
     /// <summary>
     /// Working adds and updates. Mirror also moves into the archive what the destination has and
     /// the source lacks, and the versions that updates replace.
@@ -20,9 +17,9 @@ internal static class PlanBuilder
     public static List<SyncAction> Compare(SyncMode mode, TreeScan source, TreeScan destination, string? destinationFormat, List<SyncWarning> warnings)
     {
         var actions = new List<SyncAction>();
-        var there = destination.Entries.Where(entry => entry.LeftOut is null).ToDictionary(entry => entry.Path.Value, PathComparer);
-        var here = source.Entries.ToDictionary(entry => entry.Path.Value, PathComparer);
-        var blocked = new HashSet<string>(PathComparer);
+        var there = destination.Entries.Where(entry => entry.LeftOut is null).ToDictionary(entry => entry.Path.Value, PathRules.Comparer);
+        var here = source.Entries.ToDictionary(entry => entry.Path.Value, PathRules.Comparer);
+        var blocked = new HashSet<string>(PathRules.Comparer);
         // FAT32 holds no file of 4 GiB or more.
         var fileLimit = destinationFormat?.ToUpperInvariant() is "FAT32" or "FAT" or "VFAT" or "MSDOS" ? uint.MaxValue : long.MaxValue;
 
@@ -73,7 +70,7 @@ internal static class PlanBuilder
         if (mode == SyncMode.Mirror)
         {
             // What the source leaves out (unreadable folders included) is not gone from it, and stays.
-            var leftOut = source.Entries.Where(entry => entry.LeftOut is not null && entry.File.IsDirectory).Select(entry => entry.Path.Value).ToHashSet(PathComparer);
+            var leftOut = source.Entries.Where(entry => entry.LeftOut is not null && entry.File.IsDirectory).Select(entry => entry.Path.Value).ToHashSet(PathRules.Comparer);
             foreach (var entry in destination.Entries.Where(entry => entry.LeftOut is null))
             {
                 here.TryGetValue(entry.Path.Value, out var counterpart);

@@ -3,6 +3,12 @@ namespace AlneRio.Core.FileSystem;
 /// <summary>How paths relate, by whole folder names rather than by characters.</summary>
 public static class PathRules
 {
+    /// <summary>Paths match as the system's file names do: without case on Windows and macOS.</summary>
+    private static readonly StringComparison Comparison =
+        OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+
+    public static StringComparer Comparer { get; } = StringComparer.FromComparison(Comparison);
+
     /// <summary>
     /// Whether <paramref name="path"/> is <paramref name="root"/> or lies below it. Compared by
     /// whole segments: F:\Backup-old is not inside F:\Backup. Either separator is taken, and case
@@ -14,9 +20,8 @@ public static class PathRules
         var outer = Normalize(root);
         if (inner.Length == 0 || outer.Length == 0)
             return false;
-        var comparison = OperatingSystem.IsWindows() || OperatingSystem.IsMacOS() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-        return inner.Equals(outer, comparison)
-            || inner.StartsWith(outer.EndsWith('/') ? outer : outer + "/", comparison);
+        return inner.Equals(outer, Comparison)
+            || inner.StartsWith(outer.EndsWith('/') ? outer : outer + "/", Comparison);
     }
 
     /// <summary>One separator, and no trailing one but a bare root's ("/").</summary>
