@@ -188,6 +188,7 @@ internal sealed class Transfer
                 _errors.Add(new RunError("VerificationFailed", path, Strings.Error_VerificationFailed));
                 _verificationFailures++;
                 _failed++;
+                _bytes -= _currentDone;
                 return;
             }
             if (hash is not null)
