@@ -96,7 +96,7 @@ public sealed class SyncCoordinator(IFileSystem fileSystem, RunLogStore logStore
 
     private bool Removed(PartialFile file, string? activeRunTag)
     {
-        if (string.Equals(file.RunTag, activeRunTag, StringComparison.OrdinalIgnoreCase))
+        if (file.IsFromRun(activeRunTag))
             return false;
         try
         {

@@ -27,7 +27,11 @@ public static partial class PartialFileNaming
 }
 
 /// <summary>A partial file an earlier run left: where it is, what it was becoming, its run's tag and its size.</summary>
-public sealed record PartialFile(string Path, string WasWriting, string RunTag, long Size);
+public sealed record PartialFile(string Path, string WasWriting, string RunTag, long Size)
+{
+    /// <summary>Whether the run tagged <paramref name="runTag"/> (the one going on now, say) wrote it.</summary>
+    public bool IsFromRun(string? runTag) => string.Equals(RunTag, runTag, StringComparison.OrdinalIgnoreCase);
+}
 
 /// <summary>The partial files earlier runs left for a profile, at its destination and in its staging folder.</summary>
 public sealed class PartialFileSummary

@@ -139,8 +139,6 @@ public sealed class ToolsWindow : Window
 
     static Border List(IEnumerable<UIElement> rows) => Ui.Card(rows.Select(row => (UIElement)Ui.WideRow(row)).ToArray());
 
-    static bool IsRunning(string runTag, string? activeRunTag) => string.Equals(runTag, activeRunTag, StringComparison.OrdinalIgnoreCase);
-
     // Partial files
 
     async void LookForPartials(SyncProfile profile)
@@ -181,9 +179,9 @@ public sealed class ToolsWindow : Window
         // The running run's files are shown, and can't be selected.
         var rows = files.Select(file => (File: file, Box: Choice(string.Format(Strings.Tools_WasWriting, file.WasWriting),
             string.Join("  ·  ", new[] { ByteFormatter.Format(file.Size), File.Exists(file.WasWriting) ? null : Strings.Tools_NoExistingFile, file.Path }.OfType<string>()),
-            enabled: !IsRunning(file.RunTag, running)))).ToList();
+            enabled: !file.IsFromRun(running)))).ToList();
         Fill(body,
-            files.Any(file => IsRunning(file.RunTag, running)) ? Ui.Callout(Ui.CalloutStyle.Info, Strings.Tools_RunInProgress, Strings.Tools_RunInProgressText) : null,
+            files.Any(file => file.IsFromRun(running)) ? Ui.Callout(Ui.CalloutStyle.Info, Strings.Tools_RunInProgress, Strings.Tools_RunInProgressText) : null,
             List(rows.Select(row => row.Box)),
             Ui.Secondary(string.Format(Strings.Tools_TotalSize, ByteFormatter.Format(files.Sum(file => file.Size))), 2, 0),
             Ui.Buttons(refresh, Ui.Button(Strings.Tools_RemoveSelected,
@@ -321,7 +319,7 @@ public sealed class ToolsWindow : Window
         }
         var running = _model.ActiveRunTag;
         Fill(_logs, Ui.Card(logs.Take(LogsShown).Select(log => (UIElement)Ui.Row(log.StartedAt.ToString("g"),
-                log.HasEnd ? null : IsRunning(PartialFileNaming.RunTag(log.RunId), running) ? Strings.Tools_RunInProgress : Strings.Tools_RunCutShort,
+                log.HasEnd ? null : PartialFileNaming.RunTag(log.RunId) == running ? Strings.Tools_RunInProgress : Strings.Tools_RunCutShort,
                 Ui.Button(Strings.Detail_OpenLog, () => Process.Start(new ProcessStartInfo(log.File) { UseShellExecute = true }), Ui.GlyphDocument),
                 Ui.GlyphDocument)).ToArray()),
             buttons);
