@@ -24,12 +24,7 @@ public static class SettingsParts
     }
 
     /// <summary>A plain button in the theme's own button style.</summary>
-    public static Button Button(string text, Action click)
-    {
-        var button = new Button { Content = text, MinWidth = 80 };
-        button.Click += (_, _) => click();
-        return button;
-    }
+    public static Button Button(string text, Action click) => Views.Ui.Button(text, click);
 
     /// <summary>
     /// A line of a links group: accent text, underlined on hover. The hand cursor marks a link that
