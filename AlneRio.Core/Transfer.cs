@@ -109,6 +109,8 @@ internal sealed class Transfer
         catch (OperationCanceledException) when (_token.IsCancellationRequested)
         {
             _cancelled = true;
+            // The half-written file is removed, so only what took its real name stays counted.
+            _bytes = _committedBytes;
         }
         catch (Exception exception)
         {
@@ -136,27 +138,33 @@ internal sealed class Transfer
         if (leaving.Count == 0)
             return;
         _operation = Strings.Progress_Archiving;
-        foreach (var action in leaving.Where(action => !action.IsFolder))
+        try
         {
-            _token.ThrowIfCancellationRequested();
-            Attempt(action.RelativePath, "ArchiveFailed", () => ArchiveFile(action.RelativePath));
-            Report();
+            foreach (var action in leaving.Where(action => !action.IsFolder))
+            {
+                _token.ThrowIfCancellationRequested();
+                Attempt(action.RelativePath, "ArchiveFailed", () => ArchiveFile(action.RelativePath));
+                Report();
+            }
+            foreach (var action in leaving.Where(action => action.IsFolder).Reverse())
+            {
+                try
+                {
+                    _fileSystem.CreateDirectory(action.RelativePath.Under(ArchiveRun()));
+                    // Not recursive: what came into the folder since the analysis stays where it is.
+                    _fileSystem.DeleteDirectory(action.RelativePath.Under(_plan.DestinationRoot), recursive: false);
+                    _archived++;
+                }
+                catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+                {
+                    _warnings.Add(new SyncWarning(WarningCategory.Archive, action.RelativePath, string.Format(CultureInfo.CurrentCulture, Strings.Warning_FolderKept, exception.Message)));
+                }
+            }
         }
-        foreach (var action in leaving.Where(action => action.IsFolder).Reverse())
+        finally
         {
-            try
-            {
-                _fileSystem.CreateDirectory(action.RelativePath.Under(ArchiveRun()));
-                // Not recursive: what came into the folder since the analysis stays where it is.
-                _fileSystem.DeleteDirectory(action.RelativePath.Under(_plan.DestinationRoot), recursive: false);
-                _archived++;
-            }
-            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
-            {
-                _warnings.Add(new SyncWarning(WarningCategory.Archive, action.RelativePath, string.Format(CultureInfo.CurrentCulture, Strings.Warning_FolderKept, exception.Message)));
-            }
+            _operation = null;
         }
-        _operation = null;
     }
 
     private void CopyFile(SyncAction action)
@@ -419,7 +427,7 @@ internal sealed class Transfer
 
         var total = _plan.Summary.BytesToTransfer;
         var files = _copied + _updated;
-        var fraction = _phase >= SyncPhase.FinalizingFiles ? 1
+        var fraction = _phase >= SyncPhase.FinalizingFiles && !_cancelled ? 1
             : total > 0 ? Math.Min(1, (double)_bytes / total)
             : _filesPlanned > 0 ? (double)(files + _failed) / _filesPlanned : 0;
         var elapsed = now.TotalSeconds;

@@ -76,19 +76,21 @@ public class TransferTests
     }
 
     [Fact]
-    public async Task A_run_cancelled_midway_returns_Cancelled_and_leaves_no_partial_file()
+    public async Task A_run_cancelled_midway_returns_Cancelled_reports_only_the_kept_bytes_and_leaves_no_partial_file()
     {
         using var folders = new SyncFolders();
         SyncFolders.Write(folders.Source, "a.txt", "first");
         File.WriteAllBytes(SyncFolders.Write(folders.Source, "b.bin", ""), new byte[3 * 1024 * 1024]);
         var profile = folders.Profile();
         using var cancel = new CancellationTokenSource();
+        TransferProgress? last = null;
 
         var result = await RunAsync(folders, await folders.AnalyzeAsync(profile), profile,
             // Each report waits out the tenth of a second between reports, so every file and chunk is reported.
             progress: progress =>
             {
                 Thread.Sleep(110);
+                last = progress;
                 if (progress is { CurrentRelativePath: "b.bin", CurrentFileBytesTransferred: > 0 })
                     cancel.Cancel();
             }, token: cancel.Token);
@@ -96,6 +98,8 @@ public class TransferTests
         Assert.Equal(SyncRunOutcome.Cancelled, result.Outcome);
         Assert.Equal(["a.txt"], Files(folders.Destination));
         Assert.False(AnyPartial(folders.Root));
+        Assert.Equal((5, 5L), (last!.BytesTransferred, result.BytesTransferred));
+        Assert.Equal(5.0 / (5 + 3 * 1024 * 1024), last.FractionComplete, 9);
     }
 
     [Fact]
