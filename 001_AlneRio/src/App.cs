@@ -64,8 +64,10 @@ public sealed class App : Application
             single = new Mutex(true, @"Local\AlneRio", out var first);
             if (!first)
             {
-                // A second launch asks the running copy to show its window, and ends.
+                // A second launch asks the running copy to show its window, and ends. Windows gives
+                // the foreground only to the process that has it, so this one hands it on first.
                 single.Dispose();
+                WindowHelpers.AllowSetForegroundWindow(WindowHelpers.ASFW_ANY);
                 using var show = new EventWaitHandle(false, EventResetMode.AutoReset, ShowSignal);
                 show.Set();
                 return 0;
