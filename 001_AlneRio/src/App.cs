@@ -94,6 +94,8 @@ public sealed class App : Application
             MessageDialog.Show(null, e.Exception.Message, Strings.App_UnexpectedErrorTitle, MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK);
         };
         AppDomain.CurrentDomain.UnhandledException += (_, e) => { if (e.ExceptionObject is Exception exception) ErrorLog.Write(exception); };
+        // Signing out or shutting Windows down ends the app the way Quit does.
+        SessionEnding += (_, _) => Quit();
 
         var model = AppModel.CreateDefault(Dispatcher, uiTesting, uiTestingRoot);
         model.Confirm = analysis => ConfirmationWindow.Ask(Views.MainWindow.IsOpen ? Views.MainWindow.Shared : null, analysis);
