@@ -12,24 +12,20 @@ namespace AlneRio.Licensing;
 public static class Installation
 {
     /// <summary>
-    /// The identity the system gives this machine: on Windows the MachineGuid setup wrote, elsewhere
-    /// the machine-id file; null where it cannot be read.
+    /// The identity Windows gives this machine, the MachineGuid setup wrote; null where it cannot be
+    /// read, and off Windows, where the app does not run.
     /// </summary>
     public static string? MachineId()
     {
+        if (!OperatingSystem.IsWindows())
+            return null;
         try
         {
-            string? id;
-            if (OperatingSystem.IsWindows())
-            {
-                // The 64-bit view, since a 32-bit process would otherwise look under WOW6432Node,
-                // where the value does not exist.
-                using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                using var key = machine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-                id = key?.GetValue("MachineGuid") as string;
-            }
-            else
-                id = File.ReadAllText("/etc/machine-id");
+            // The 64-bit view, since a 32-bit process would otherwise look under WOW6432Node,
+            // where the value does not exist.
+            using var machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+            using var key = machine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+            var id = key?.GetValue("MachineGuid") as string;
             return string.IsNullOrWhiteSpace(id) ? null : id.Trim();
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or SecurityException)
