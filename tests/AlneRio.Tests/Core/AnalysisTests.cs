@@ -52,6 +52,9 @@ public class AnalysisTests
         SyncFolders.Write(folders.Destination, "changed.txt", "short");
         SyncFolders.Write(folders.Source, "same.txt", "same");
         SyncFolders.Write(folders.Destination, "same.txt", "same");
+        // FAT keeps times to two seconds: a second apart is the same time.
+        File.SetLastWriteTimeUtc(SyncFolders.Write(folders.Destination, "near.txt", "near"), new DateTime(2026, 3, 2, 12, 0, 1, DateTimeKind.Utc));
+        SyncFolders.Write(folders.Source, "near.txt", "near");
 
         var outcome = await folders.AnalyzeAsync(folders.Profile());
 
@@ -59,6 +62,7 @@ public class AnalysisTests
         Assert.Equal(SyncActionType.AddSession, Actions(outcome)["docs/new.txt"]);
         Assert.Equal(SyncActionType.UpdateSession, Actions(outcome)["changed.txt"]);
         Assert.Equal(SyncActionType.Unchanged, Actions(outcome)["same.txt"]);
+        Assert.Equal(SyncActionType.Unchanged, Actions(outcome)["near.txt"]);
         Assert.Equal((1, 1, 14L), (outcome.Plan.Summary.FilesToCopy, outcome.Plan.Summary.FilesToUpdate, outcome.Plan.Summary.BytesToTransfer));
         Assert.False(outcome.Decision.RequiresConfirmation);
     }
@@ -81,6 +85,20 @@ public class AnalysisTests
     }
 
     [Fact]
+    public async Task Working_leaves_a_file_where_the_source_has_a_folder_and_reports_a_conflict()
+    {
+        using var folders = new SyncFolders();
+        SyncFolders.Write(folders.Source, "docs/a.txt", "a");
+        SyncFolders.Write(folders.Destination, "docs", "a file");
+
+        var outcome = await folders.AnalyzeAsync(folders.Profile());
+
+        Assert.Equal(SyncActionType.Warning, Assert.Single(Actions(outcome)).Value);
+        Assert.Equal(("docs", WarningCategory.Conflict), (outcome.Plan.Warnings[0].RelativePath?.Value, outcome.Plan.Warnings[0].Category));
+        Assert.False(outcome.Plan.Summary.HasWork);
+    }
+
+    [Fact]
     public async Task Excluded_and_hidden_files_are_left_out()
     {
         using var folders = new SyncFolders();
@@ -99,20 +117,24 @@ public class AnalysisTests
     }
 
     [Fact]
-    public async Task Archiving_past_a_threshold_asks_for_the_typed_word_and_every_concern()
+    public async Task Archiving_past_a_threshold_asks_for_the_typed_word_and_every_concern_and_runs_only_with_them()
     {
         using var folders = new SyncFolders();
         SyncFolders.Write(folders.Source, "a.txt", "a");
         foreach (var name in new[] { "a.txt", "b.txt", "c.txt", "d.txt" })
             SyncFolders.Write(folders.Destination, name, name);
-
-        var decision = (await folders.AnalyzeAsync(folders.Profile(SyncMode.Mirror))).Decision;
+        var profile = folders.Profile(SyncMode.Mirror);
+        var analysis = await folders.AnalyzeAsync(profile);
+        var decision = analysis.Decision;
 
         Assert.True(decision.RequiresTypedConfirmation);
         var acknowledged = decision.Concerns.Select(concern => concern.Id).ToHashSet();
         Assert.True(new SyncCoordinator.Confirmation(acknowledged, " archive ").IsSatisfying(decision));
         Assert.False(new SyncCoordinator.Confirmation(acknowledged, "").IsSatisfying(decision));
         Assert.False(new SyncCoordinator.Confirmation(new HashSet<string>(), "ARCHIVE").IsSatisfying(decision));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => folders.Coordinator.ExecuteAsync(analysis, profile,
+            SyncCoordinator.Confirmation.None, Guid.NewGuid(), progress: _ => { }, token: default));
+        Assert.Equal(4, Directory.GetFiles(folders.Destination).Length);
 
         // Within the thresholds the same archiving goes ahead unasked.
         var lenient = folders.Profile(SyncMode.Mirror);
@@ -121,7 +143,7 @@ public class AnalysisTests
     }
 
     [Fact]
-    public async Task A_missing_source_throws_EndpointNotFound()
+    public async Task A_missing_folder_throws_EndpointNotFound_and_a_drive_not_connected_VolumeNotMounted()
     {
         using var folders = new SyncFolders();
         Directory.Delete(folders.Source);
@@ -129,6 +151,11 @@ public class AnalysisTests
         var exception = await Assert.ThrowsAsync<SyncException>(() => folders.AnalyzeAsync(folders.Profile()));
 
         Assert.IsType<SyncError.EndpointNotFound>(exception.Error);
+        var usb = folders.Profile();
+        (usb.SourcePath, usb.DestinationPath) = (folders.Root, Path.Combine(folders.Root, "usb"));
+        usb.DestinationVolume = new VolumeIdentity { VolumeName = "Backup", DriveFormat = "exFAT", Capacity = 64_000_000_000 };
+        exception = await Assert.ThrowsAsync<SyncException>(() => folders.AnalyzeAsync(usb));
+        Assert.IsType<SyncError.VolumeNotMounted>(exception.Error);
     }
 
     [Fact]

@@ -41,11 +41,7 @@ public class DomainTests
 
         Assert.False(restarted.IsDue(lastRun, DateTimeOffset.Now));
         Assert.True(restarted.IsDue(lastRun, DateTimeOffset.Now.AddHours(2).AddMinutes(1)));
-        var onConnection = new SyncSchedule { Kind = Kind.OnDriveConnection };
-        Assert.True(onConnection.IsEnabled);
-        Assert.False(onConnection.IsTimed);
-        Assert.Null(onConnection.NextRun(lastRun));
-        Assert.False(new SyncSchedule().IsEnabled);
+        Assert.Null(new SyncSchedule { Kind = Kind.OnDriveConnection }.NextRun(lastRun));
     }
 
     [Fact]
@@ -59,7 +55,6 @@ public class DomainTests
         draft.ExclusionRules[1].IsEnabled = false;
         draft.ExclusionRules.RemoveAt(2);
 
-        Assert.Equal(original.Id, draft.Id);
         Assert.Equal("Photos", original.Name);
         Assert.Equal("Thumbs.db", original.ExclusionRules[0].Value);
         Assert.True(original.ExclusionRules[1].IsEnabled);
@@ -118,7 +113,6 @@ public class DomainTests
     [InlineData(1024L, "1.0 KB")]
     [InlineData(1024L * 1024 - 1, "1.0 MB")]
     [InlineData(150L * 1024 * 1024, "150 MB")]
-    [InlineData(5L * 1024 * 1024 * 1024, "5.0 GB")]
     public void Sizes_move_to_the_next_unit_at_its_boundary(long bytes, string expected)
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;

@@ -109,6 +109,21 @@ public sealed class SettingsSyncTests : IDisposable
     }
 
     [Fact]
+    public void A_folder_out_of_reach_is_waited_for_and_synced_once_it_is_there()
+    {
+        var share = Path.Combine(_folder, "share");
+        var pc = new Pc { SettingsSyncEnabled = true, SettingsSyncFolder = share };
+
+        pc.Engine.Start();
+        Assert.Equal(SettingsSyncStatus.Waiting, pc.Engine.Status);
+        Directory.CreateDirectory(share);
+        pc.Time.Advance(TimeSpan.FromMinutes(1));
+
+        Assert.Equal(SettingsSyncStatus.Synced, pc.Engine.Status);
+        Assert.True(pc.Engine.FolderHasSettings(share));
+    }
+
+    [Fact]
     public void A_folder_file_that_cannot_be_read_is_reported_and_not_written_over()
     {
         File.WriteAllText(FilePath, "{ not json");

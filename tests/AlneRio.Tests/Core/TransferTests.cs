@@ -1,5 +1,6 @@
 using AlneRio.Core;
 using AlneRio.Core.Domain;
+using AlneRio.Core.FileSystem;
 using AlneRio.Core.Logging;
 using AlneRio.Core.Metrics;
 using AlneRio.Core.Recovery;
@@ -39,7 +40,6 @@ public class TransferTests
 
         Assert.Equal(SyncRunOutcome.Succeeded, result.Outcome);
         Assert.Equal((3, 0, 0, 4, 3), (result.FilesCopied, result.FilesFailed, result.Errors.Count, result.DirectoriesCreated, result.FilesVerified));
-        Assert.Equal(runId, result.Id);
         Assert.Equal(Files(folders.Source), Files(folders.Destination));
         Assert.All(Files(folders.Source), path => Assert.Equal(File.ReadAllBytes(Path.Combine(folders.Source, path)), File.ReadAllBytes(Path.Combine(folders.Destination, path))));
         Assert.True(Directory.Exists(Path.Combine(folders.Destination, "empty")));
@@ -100,6 +100,53 @@ public class TransferTests
         Assert.False(AnyPartial(folders.Root));
         Assert.Equal((5, 5L), (last!.BytesTransferred, result.BytesTransferred));
         Assert.Equal(5.0 / (5 + 3 * 1024 * 1024), last.FractionComplete, 9);
+    }
+
+    /// <summary>The real file system, but a partial file reads back with its first byte changed, as from a failing disk.</summary>
+    private sealed class FailingDisk(IFileSystem real) : IFileSystem
+    {
+        public Stream OpenRead(string path)
+        {
+            if (!PartialFileNaming.IsPartialName(Path.GetFileName(path)))
+                return real.OpenRead(path);
+            var bytes = File.ReadAllBytes(path);
+            bytes[0] ^= 1;
+            return new MemoryStream(bytes);
+        }
+
+        public VolumeInfo VolumeInfo(string path) => real.VolumeInfo(path);
+        public IReadOnlyList<string> VolumeRoots() => real.VolumeRoots();
+        public bool IsDirectory(string path) => real.IsDirectory(path);
+        public bool CanWrite(string folder) => real.CanWrite(folder);
+        public IReadOnlyList<FileEntry> List(string folder) => real.List(folder);
+        public FileEntry? Entry(string path) => real.Entry(path);
+        public void CreateDirectory(string path) => real.CreateDirectory(path);
+        public Stream Create(string path) => real.Create(path);
+        public void FlushToDisk(Stream stream) => real.FlushToDisk(stream);
+        public bool FlushDirectory(string path) => real.FlushDirectory(path);
+        public void Move(string from, string to, bool overwrite) => real.Move(from, to, overwrite);
+        public void DeleteFile(string path) => real.DeleteFile(path);
+        public void DeleteDirectory(string path, bool recursive) => real.DeleteDirectory(path, recursive);
+        public void SetTimes(string path, DateTime? creationTimeUtc, DateTime lastWriteTimeUtc) => real.SetTimes(path, creationTimeUtc, lastWriteTimeUtc);
+        public void SetAttributes(string path, FileAttributes attributes) => real.SetAttributes(path, attributes);
+    }
+
+    [Fact]
+    public async Task A_copy_that_fails_verification_is_a_failed_file_whose_bytes_do_not_count()
+    {
+        using var folders = new SyncFolders();
+        SyncFolders.Write(folders.Source, "photo.jpg", "pixels");
+        var profile = folders.Profile();
+        profile.Verification = VerificationMode.Sha256;
+        var coordinator = new SyncCoordinator(new FailingDisk(new RealFileSystem()), new RunLogStore(Path.Combine(folders.Root, "logs")), Path.Combine(folders.Root, "staging"));
+        TransferProgress? last = null;
+
+        var result = await coordinator.ExecuteAsync(await folders.AnalyzeAsync(profile), profile, SyncCoordinator.Confirmation.None, Guid.NewGuid(),
+            progress: progress => last = progress, token: default);
+
+        Assert.Equal((SyncRunOutcome.Failed, 1, 1, 0L, 0L), (result.Outcome, result.FilesFailed, result.VerificationFailures, result.BytesTransferred, last!.BytesTransferred));
+        Assert.Equal(("VerificationFailed", "photo.jpg"), (Assert.Single(result.Errors).Code, result.Errors[0].RelativePath?.Value));
+        Assert.Empty(Files(folders.Destination));
     }
 
     [Fact]

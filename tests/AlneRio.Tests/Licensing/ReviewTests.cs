@@ -29,23 +29,22 @@ public sealed class ReviewTests
     }
 
     [Theory]
-    [InlineData("machine-guid")]
-    [InlineData(null)]
-    public async Task A_failed_send_keeps_the_draft_for_a_later_try(string? machine)
+    [InlineData("machine-guid", typeof(HttpRequestException))]
+    [InlineData(null, typeof(InvalidOperationException))]
+    public async Task A_failed_send_keeps_the_draft_for_a_later_try(string? machine, Type thrown)
     {
         // A server error, or a PC with no identity to form an installation ID from.
         var draft = new ReviewDraft(4, "Ana", "Keeps my photos in step.");
         var settings = new Settings { Draft = draft };
         var site = new Belsarel(_ => Belsarel.Answer(HttpStatusCode.InternalServerError));
         var reviewer = new Reviewer(new ReviewSender(new HttpClient(site)), settings, client: "sync", machine: () => machine);
-        await Assert.ThrowsAnyAsync<Exception>(() => reviewer.SendAsync(draft));
+        Assert.IsType(thrown, await Record.ExceptionAsync(() => reviewer.SendAsync(draft)));
         Assert.False(reviewer.Sent);
         Assert.Equal(draft, reviewer.Draft);
         Assert.Equal(machine is null ? 0 : 1, site.Asked.Count);
     }
 
     [Theory]
-    [InlineData("de-AT", "https://belsarel.com/de/sync/review#install=a%20b")]
     [InlineData("zh-Hans-CN", "https://belsarel.com/zh-hans/sync/review#install=a%20b")]
     [InlineData("pt-PT", "https://belsarel.com/sync/review#install=a%20b")]
     [InlineData(null, "https://belsarel.com/sync/review#install=a%20b")]

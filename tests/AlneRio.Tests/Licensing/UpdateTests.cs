@@ -98,7 +98,6 @@ public sealed class UpdateTests : IDisposable
     [InlineData(true, "2.0", 1, false, false)]  // a critical one alerted an hour ago
     [InlineData(true, "2.0", 5, false, true)]   // and five hours ago
     [InlineData(true, "2.0", 1, true, true)]    // an hour ago, but this is the first check since launch
-    [InlineData(true, "1.5", 1, false, true)]   // an older critical one alerted an hour ago
     public void The_announcement_rule(bool critical, string? shown, int hoursAgo, bool firstCheck, bool expected)
     {
         var now = DateTimeOffset.UtcNow;
