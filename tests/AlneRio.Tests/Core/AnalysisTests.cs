@@ -11,11 +11,11 @@ internal sealed class SyncFolders : IDisposable
     public string Destination => Path.Combine(Root, "destination");
     public SyncCoordinator Coordinator { get; }
 
-    public SyncFolders()
+    public SyncFolders(AlneRio.Core.FileSystem.IFileSystem? fileSystem = null)
     {
         Directory.CreateDirectory(Source);
         Directory.CreateDirectory(Destination);
-        Coordinator = new SyncCoordinator(new AlneRio.Core.FileSystem.RealFileSystem(),
+        Coordinator = new SyncCoordinator(fileSystem ?? new AlneRio.Core.FileSystem.RealFileSystem(),
             new AlneRio.Core.Logging.RunLogStore(Path.Combine(Root, "logs")), staging: Path.Combine(Root, "staging"));
     }
 

@@ -134,15 +134,13 @@ public class TransferTests
     [Fact]
     public async Task A_copy_that_fails_verification_is_a_failed_file_whose_bytes_do_not_count()
     {
-        using var folders = new SyncFolders();
+        using var folders = new SyncFolders(new FailingDisk(new RealFileSystem()));
         SyncFolders.Write(folders.Source, "photo.jpg", "pixels");
         var profile = folders.Profile();
         profile.Verification = VerificationMode.Sha256;
-        var coordinator = new SyncCoordinator(new FailingDisk(new RealFileSystem()), new RunLogStore(Path.Combine(folders.Root, "logs")), Path.Combine(folders.Root, "staging"));
         TransferProgress? last = null;
 
-        var result = await coordinator.ExecuteAsync(await folders.AnalyzeAsync(profile), profile, SyncCoordinator.Confirmation.None, Guid.NewGuid(),
-            progress: progress => last = progress, token: default);
+        var result = await RunAsync(folders, await folders.AnalyzeAsync(profile), profile, progress: progress => last = progress);
 
         Assert.Equal((SyncRunOutcome.Failed, 1, 1, 0L, 0L), (result.Outcome, result.FilesFailed, result.VerificationFailures, result.BytesTransferred, last!.BytesTransferred));
         Assert.Equal(("VerificationFailed", "photo.jpg"), (Assert.Single(result.Errors).Code, result.Errors[0].RelativePath?.Value));
