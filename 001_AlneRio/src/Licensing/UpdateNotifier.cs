@@ -380,7 +380,7 @@ public sealed class UpdateNotifier
 		}
 		status.Text = check.Status switch
 		{
-			UpdateStatus.Available => Text(LicenseStrings.Update_Available, UpdateManifest.Format(check.Update!.Version)),
+			UpdateStatus.Available when check.Update is { } found => Text(LicenseStrings.Update_Available, UpdateManifest.Format(found.Version)),
 			UpdateStatus.UpToDate => Text(LicenseStrings.Update_UpToDate, UpdateManifest.Format(CurrentVersion)),
 			UpdateStatus.Offline => LicenseStrings.Update_ErrorOffline,
 			_ => LicenseStrings.Update_ErrorServer,

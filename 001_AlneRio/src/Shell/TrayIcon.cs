@@ -161,7 +161,7 @@ namespace AlneRio.Shell
             // When the user has hidden the tray icon, the icon is shown just long enough for the
             // balloon to appear. A 12-second timer then restores the visibility the preference
             // asks for. The timer outlasts the 10-second balloon timeout.
-            if (!_icon.Visible)
+            if (!_icon.Visible || _hideAfterBalloon is { IsEnabled: true })
             {
                 _icon.Visible = true;
                 // A second notification inside the window replaces the pending timer, so only the

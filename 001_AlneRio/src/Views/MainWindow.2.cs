@@ -111,7 +111,8 @@ public sealed class MainWindow : Window
         _model.ProgressChanged += OnProgress;
         // Collection changes raise a refresh on their own, so adding or removing a profile updates
         // the list even without a Changed event.
-        _model.Profiles.CollectionChanged += (_, _) => Refresh();
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler profilesChanged = (_, _) => Refresh();
+        _model.Profiles.CollectionChanged += profilesChanged;
 
         // A minute-resolution clock: profile rows carry relative dates and schedule summaries,
         // which must advance on screen even when nothing on disk changes.
@@ -127,6 +128,7 @@ public sealed class MainWindow : Window
             clock.Stop();
             _model.Changed -= Refresh;
             _model.ProgressChanged -= OnProgress;
+            _model.Profiles.CollectionChanged -= profilesChanged;
             s_shared = null;
         };
         // The window's visibility is not the app's lifetime: depending on the preference the close

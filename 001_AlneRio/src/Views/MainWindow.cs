@@ -131,7 +131,8 @@ public sealed class MainWindow : Window
 
         _model.Changed += Refresh;
         _model.ProgressChanged += OnProgress;
-        _model.Profiles.CollectionChanged += (_, _) => Refresh();
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler profilesChanged = (_, _) => Refresh();
+        _model.Profiles.CollectionChanged += profilesChanged;
 
         // A schedule's label is model state that changes with the clock (DUE, running now, in a
         // minute) and no model notification says it happened - the list catches it up.
@@ -147,6 +148,7 @@ public sealed class MainWindow : Window
             clock.Stop();
             _model.Changed -= Refresh;
             _model.ProgressChanged -= OnProgress;
+            _model.Profiles.CollectionChanged -= profilesChanged;
             // Whatever the route closed the window, the stored reference may only ever say
             // it is open as long as it is.
             s_shared = null;
