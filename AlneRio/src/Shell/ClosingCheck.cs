@@ -74,7 +74,7 @@ internal static class ClosingCheck
         var configured = profile.Clone();
         configured.SourcePath = Folder("source");
         configured.DestinationPath = Folder("destination");
-        /// <summary>Enough work that the analysis is still running when the close happens.</summary>
+        // Enough work that the analysis is still running when the close happens.
         for (var i = 0; i < 50; i++)
             File.WriteAllText(Path.Combine(configured.SourcePath, $"file{i}.txt"), new string('x', 1000));
         model.Update(configured);
@@ -125,7 +125,7 @@ internal static class ClosingCheck
                     return MessageBoxResult.Cancel;
                 };
                 MainWindow.Shared!.Close();
-                /// <summary>The window is still there, so the close was refused.</summary>
+                // The window is still there, so the close was refused.
                 After(1500, () =>
                 {
                     if (MainWindow.IsOpen)
@@ -150,7 +150,7 @@ internal static class ClosingCheck
                 return;
 
             case "keep-running":
-                /// <summary>With the notification area, the close hides the window instead of closing it.</summary>
+                // With the notification area, the close hides the window instead of closing it.
                 MainWindow.Shared!.Close();
                 After(500, () =>
                 {
@@ -169,14 +169,14 @@ internal static class ClosingCheck
                 return;
 
             case "settings-restart":
-                /// <summary>A restart with the settings panel open.</summary>
+                // A restart with the settings panel open.
                 MainWindow.ShowSingle();
                 SettingsPanelHost.Show();
                 After(400, App.Restart);
                 return;
 
             case "update-quit":
-                /// <summary>Quitting while the update is installing.</summary>
+                // Quitting while the update is installing.
                 var progress = new UpdateProgressWindow(() => { });
                 progress.Present();
                 progress.ShowInstalling();
@@ -184,7 +184,7 @@ internal static class ClosingCheck
                 return;
 
             case "fields":
-                /// <summary>The fields read by name are really there.</summary>
+                // The fields read by name are really there.
                 Fields();
                 App.Quit();
                 return;

@@ -43,7 +43,7 @@ public sealed class Scheduler
         Shared._timer.Start();
         // PowerModeChanged is a static event, so Stop has to remove this handler again.
         SystemEvents.PowerModeChanged += Shared.OnPowerModeChanged;
-        /// <summary>A little after start-up, so that a run that was due while the application was closed is not missed.</summary>
+        // A little after start-up, so that a run that was due while the application was closed is not missed.
         var first = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         first.Tick += async (_, __) => { first.Stop(); await Shared.TickAsync(); };
         first.Start();
@@ -60,7 +60,7 @@ public sealed class Scheduler
     {
         if (e.Mode != PowerModes.Resume)
             return;
-        /// <summary>A drive is slow to spin up again after sleep, so the timer would fire too early.</summary>
+        // A drive is slow to spin up again after sleep, so the timer would fire too early.
         Application.Current?.Dispatcher.BeginInvoke(new Func<Task>(async () =>
         {
             await Task.Delay(TimeSpan.FromSeconds(15));
@@ -73,7 +73,7 @@ public sealed class Scheduler
     {
         var attempts = Preferences.Shared.ScheduledAttempts;
         DateTimeOffset? attempt = attempts.TryGetValue(profile.Id.ToString(), out var recorded) ? recorded : null;
-        /// <remarks>A sync started from the window counts too, so that it is not run twice.</remarks>
+        // A sync started from the window counts too, so that it is not run twice.
         DateTimeOffset? completed = profile.LastSyncDate;
         // When both are known, the later one wins; otherwise whichever is known, else null. For
         // example, an attempt at 09:00 and a sync at 11:30 give 11:30.
@@ -111,7 +111,7 @@ public sealed class Scheduler
 
     public async Task VolumeArrivedAsync(string root)
     {
-        /// <remarks>The volume may be mounted before the file system on it is usable, and the folders may be on it too.</remarks>
+        // The volume may be mounted before the file system on it is usable, and the folders may be on it too.
         await Task.Delay(TimeSpan.FromSeconds(5));
         // A profile qualifies when either its destination or its source is on the arrived volume.
         foreach (var profile in _model.Profiles)
@@ -142,7 +142,7 @@ public sealed class Scheduler
         try
         {
             var outcome = await _model.RunScheduledAsync(profileId);
-            /// <remarks>The volume may not be mounted yet, or ready, or a file may be in use, and a retry is wanted: the interval is measured from a try that could run.</remarks>
+            // The volume may not be mounted yet, or ready, or a file may be in use, and a retry is wanted: the interval is measured from a try that could run.
             if (outcome is not (AppModel.ScheduledRunOutcome.Busy or AppModel.ScheduledRunOutcome.WaitingForDrive or AppModel.ScheduledRunOutcome.DriveRemoved or AppModel.ScheduledRunOutcome.NeedsFolders))
                 Preferences.Shared.RecordScheduledAttempt(profileId, DateTimeOffset.Now);
             // A profile deleted during the run gets no notification.
@@ -187,7 +187,7 @@ public sealed class Scheduler
                 return;
 
             case AppModel.ScheduledRunOutcome.NeedsFolders:
-                /// <remarks>A profile that no version of this application has ever recorded folders for can never run on its own here, so a timed profile synced from another device says so instead of doing nothing, and says so once.</remarks>
+                // A profile that no version of this application has ever recorded folders for can never run on its own here, so a timed profile synced from another device says so instead of doing nothing, and says so once.
                 if (!_toldNeedsFolders.Add(profile.Id))
                     return;
                 _notifier.Show(string.Format(Strings.Schedule_NotifyCouldNotRun, profile.Name), AlneRio.Core.Resources.Strings.SettingsSync_ChooseJobFolders, profile.Id);
@@ -199,7 +199,7 @@ public sealed class Scheduler
     public static void ScheduleWasEnabled(Window? owner)
     {
         var preferences = Preferences.Shared;
-        /// <remarks>Already kept running, and already open at sign-in, so there is nothing to offer.</remarks>
+        // Already kept running, and already open at sign-in, so there is nothing to offer.
         if (preferences.ShowTrayIcon && preferences.KeepRunningInNotificationArea && Startup.IsEnabled)
             return;
         // Any answer other than Yes leaves every setting unchanged.
@@ -212,13 +212,13 @@ public sealed class Scheduler
         // Other exceptions propagate.
         try
         {
-            /// <remarks>Only when it is not already open at sign-in.</remarks>
+            // Only when it is not already open at sign-in.
             if (!Startup.IsEnabled)
                 Startup.Set(true);
         }
         catch (Exception exception) when (exception is UnauthorizedAccessException or System.Security.SecurityException)
         {
-            /// <remarks>The notification area choice is already made; opening at sign-in is the extra part, and can be turned on in the settings.</remarks>
+            // The notification area choice is already made; opening at sign-in is the extra part, and can be turned on in the settings.
         }
     }
 }
