@@ -11,9 +11,9 @@ using AlneRio.Licensing;
 namespace AlneRio.Shell;
 
 /// <summary>
-/// Settings that follow you from PC to PC (spec §11.8): the app preferences that cost
+/// Settings that follow you from PC to PC: the app preferences that cost
 /// a quarter-hour of relearning when they reset, plus the saved profiles themselves.
-/// Machine-local settings live in roaming App Data (§18.1) and never travel.
+/// Machine-local settings live in roaming App Data and never travel.
 /// </summary>
 public sealed class SyncedSettings : ISyncedSettings, IDisposable
 {
@@ -73,7 +73,7 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
     private bool _enabling;
     /// <summary>Whether the profiles came out different during an enable that takes
     /// the folder's settings, so the united result is written back to the folder
-    /// (spec §8.2: writes only after actual changes).</summary>
+    /// (writes only after actual changes).</summary>
     private bool _united;
 
     public SyncedSettings(
@@ -92,12 +92,10 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
 
         // The baseline is taken at construction, so profiles that exist now are not later taken as
         // new. Only removals after this point become tombstones.
-        var known = new HashSet<Guid>(model.Profiles.Select(p => p.Id));
-
-        _known = known;
+        _known = new HashSet<Guid>(model.Profiles.Select(p => p.Id));
         _seen = Snapshot();
 
-        // Check keeps its compare regardless of the source (spec §8.2), since not
+        // Check keeps its compare regardless of the source, since not
         // every source promises to raise only on a real change.
         _preferences.PropertyChanged += OnPreferenceChanged;
         _model.Changed += Check;
@@ -138,29 +136,29 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
         // Keys are compared ordinally, so "Language" and "language" are different keys.
         var shared = new Dictionary<string, JsonNode?>(StringComparer.Ordinal)
         {
-            [CheckForUpdatesKey] = (JsonNode)_checkForUpdates(),
-            [PlaySoundsKey] = (JsonNode)_preferences.PlaySounds,
-            [NotifySuccessKey] = (JsonNode)_preferences.NotifySuccessfulScheduledRuns,
-            [NewModeKey] = (JsonNode)SyncedProfiles.Word(_preferences.NewProfileMode),
-            [NewDurabilityKey] = (JsonNode)SyncedProfiles.Word(_preferences.NewProfileDurability),
-            [NewVerificationKey] = (JsonNode)SyncedProfiles.Word(_preferences.NewProfileVerification),
-            [NewHiddenFilesKey] = (JsonNode)SyncedProfiles.Word(_preferences.NewProfileHiddenFiles),
-            [NewOnlineOnlyKey] = (JsonNode)SyncedProfiles.Word(_preferences.NewProfileOnlineOnlyFiles),
-            [NewWarnItemsKey] = (JsonNode)_preferences.NewProfileWarnItems,
-            [NewWarnPercentKey] = (JsonNode)_preferences.NewProfileWarnPercent,
+            [CheckForUpdatesKey] = _checkForUpdates(),
+            [PlaySoundsKey] = _preferences.PlaySounds,
+            [NotifySuccessKey] = _preferences.NotifySuccessfulScheduledRuns,
+            [NewModeKey] = SyncedProfiles.Word(_preferences.NewProfileMode),
+            [NewDurabilityKey] = SyncedProfiles.Word(_preferences.NewProfileDurability),
+            [NewVerificationKey] = SyncedProfiles.Word(_preferences.NewProfileVerification),
+            [NewHiddenFilesKey] = SyncedProfiles.Word(_preferences.NewProfileHiddenFiles),
+            [NewOnlineOnlyKey] = SyncedProfiles.Word(_preferences.NewProfileOnlineOnlyFiles),
+            [NewWarnItemsKey] = _preferences.NewProfileWarnItems,
+            [NewWarnPercentKey] = _preferences.NewProfileWarnPercent,
             // Stored locally in GiB, carried in GB.
-            [NewWarnGigabytesKey] = (JsonNode)GibToGb(_preferences.NewProfileWarnGigabytes),
-            ["profiles"] = (JsonNode)SyncedProfiles.Export(
+            [NewWarnGigabytesKey] = GibToGb(_preferences.NewProfileWarnGigabytes),
+            ["profiles"] = SyncedProfiles.Export(
                 _model.ProfilesToSync(),
                 _preferences.SettingsSyncDeletedProfiles),
         };
 
         var system = new Dictionary<string, JsonNode?>(StringComparer.Ordinal)
         {
-            [ShowTrayIconKey] = (JsonNode)_preferences.ShowTrayIcon,
-            [KeepRunningKey] = (JsonNode)_preferences.KeepRunningInNotificationArea,
-            [ExcludeClutterKey] = (JsonNode)_preferences.NewProfileExcludesClutter,
-            [LanguageKey] = (JsonNode)(string.IsNullOrEmpty(_preferences.Language) ? SystemLanguage : _preferences.Language!),
+            [ShowTrayIconKey] = _preferences.ShowTrayIcon,
+            [KeepRunningKey] = _preferences.KeepRunningInNotificationArea,
+            [ExcludeClutterKey] = _preferences.NewProfileExcludesClutter,
+            [LanguageKey] = string.IsNullOrEmpty(_preferences.Language) ? SystemLanguage : _preferences.Language!,
         };
 
         return (shared, system);
@@ -234,7 +232,7 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
                 .Where(entry => entry.IsDeleted)
                 .Select(entry => entry.Id));
 
-            // A deletion is a tombstone now, not its absence (spec §11.8): tombstones
+            // A deletion is a tombstone now, not its absence: tombstones
             // are applied, and a live entry only when this PC has not deleted it.
             var deleted = _preferences.SettingsSyncDeletedProfiles.ToHashSet();
             // Tombstones always pass through so the model can delete those profiles here too. A
@@ -269,7 +267,7 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
 
         if (useFolderSettings && engine.FolderHasSettings(folder))
         {
-            // Union the PCs (spec §11.8): the folder's profiles come in WITH this
+            // Union the PCs: the folder's profiles come in WITH this
             // PC's ones (two laptops sharing one folder must not delete each other's
             // profiles).
             _enabling = true;
@@ -286,7 +284,7 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
             }
 
             // A union that brought nothing new — these PCs already share profiles —
-            // writes nothing: enabling alone writes nothing (spec §8.2).
+            // writes nothing: enabling alone writes nothing.
             if (_united)
                 engine.Write();
             // Returning here keeps this path from also running the adding-a-PC branch and its
@@ -295,18 +293,18 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
         }
 
         // Adding a PC: before saving ours over the folder, unite: carry this folder's
-        // profiles into this app FIRST so none is lost (spec §11.8), seeding its
+        // profiles into this app FIRST so none is lost, seeding its
         // deletions from the folder's copy (a profile the named folder deleted must
         // not come back on the next Check), and then save the union. Without this,
         // a laptop pointed at the office PC's synced folder would save its ten
         // profiles OVER the office ones on its first Check.
         if (engine.FolderHasSettings(folder)
-            && FolderProfiles(folder) is { } mine)
+            && FolderProfiles(folder) is { } fromFolder)
         {
             // A folder tombstone is recorded only for ids this PC does not have. A profile still
             // present here keeps living and is carried back on the next save.
             var already = _model.Profiles.Select(profile => profile.Id).ToHashSet();
-            _preferences.RecordDeletedProfiles(mine
+            _preferences.RecordDeletedProfiles(fromFolder
                 .Where(entry => entry.IsDeleted && !already.Contains(entry.Id))
                 .Select(entry => entry.Id));
 
@@ -314,7 +312,7 @@ public sealed class SyncedSettings : ISyncedSettings, IDisposable
             // both keep those profiles out.
             var deleted = _preferences.SettingsSyncDeletedProfiles.ToHashSet();
             _model.AddSyncedProfiles(
-                [.. mine.Where(entry => !entry.IsDeleted && !deleted.Contains(entry.Id))],
+                [.. fromFolder.Where(entry => !entry.IsDeleted && !deleted.Contains(entry.Id))],
                 NewProfileRules);
         }
 
