@@ -75,7 +75,7 @@ public sealed class UpdateDownloader
         var name = Path.GetFileName(installer.File.AbsolutePath);
         // The name from the link is used only if it ends in .exe; otherwise a fixed name stands
         // in, so the file written is always an .exe.
-        var path = Path.Combine(folder, name is { Length: > 0 } someName && someName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? someName : "AlneRio-Setup.exe");
+        var path = Path.Combine(folder, name is { Length: > 0 } && name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name : "AlneRio-Setup.exe");
         // Written only after every check, with the caller's token only, as the stall limit no
         // longer applies.
         await File.WriteAllBytesAsync(path, data, cancel).ConfigureAwait(false);

@@ -146,9 +146,7 @@ public sealed class AppModel
             // recorded.
             if (!IsBusy) return null;
 
-            var id = _activeProfileId;
-
-            return id is not { } current ? null : Profiles.FirstOrDefault(p => p.Id == current);
+            return _activeProfileId is not { } current ? null : Profiles.FirstOrDefault(p => p.Id == current);
 
         }
 

@@ -171,13 +171,11 @@ internal sealed class ChangePreview : StackPanel
         public Row(SyncAction action)
         {
             Action = action.Type.DisplayName();
-            RelativePath path = action.RelativePath;
-            Path = path.DisplayText;
+            Path = action.RelativePath.DisplayText;
             // A zero or negative size leaves the cell blank, so folders and other entries without
             // a size show no "0 B".
             Size = action.DisplaySize > 0 ? ByteFormatter.Format(action.DisplaySize) : string.Empty;
             Reason = action.Reason.DisplayText;
-            Application app = System.Windows.Application.Current;
             string resource = action.Type switch
             {
                 SyncActionType.Error => "SystemFillColorCriticalBrush",
@@ -188,7 +186,7 @@ internal sealed class ChangePreview : StackPanel
             };
             // TryFindResource gives null when the theme lacks the key. The Tint then stays unset,
             // and the cell falls back to its inherited foreground.
-            Tint = (Brush?)app.TryFindResource(resource);
+            Tint = (Brush?)System.Windows.Application.Current.TryFindResource(resource);
         }
 
         public string Action { get; }

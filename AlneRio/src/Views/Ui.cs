@@ -141,8 +141,8 @@ internal static class Ui
                     divider.Visibility = before.Visibility == Visibility.Visible && row.Visibility == Visibility.Visible
                         ? Visibility.Visible
                         : Visibility.Collapsed;
-                ((FrameworkElement)before).IsVisibleChanged += Sync;
-                ((FrameworkElement)row).IsVisibleChanged += Sync;
+                before.IsVisibleChanged += Sync;
+                row.IsVisibleChanged += Sync;
 
                 stack.Children.Add(divider);
             }
