@@ -112,16 +112,16 @@ internal static class ScrollRoom
             // half a pixel lets that loop settle.
             if (!Same(box.Padding, want)) box.Padding = want;
         }
-        else if (VisualTreeHelper.GetParent(presenter) is FrameworkElement o &&
-                 viewer.IsAncestorOf(o))
+        else if (VisualTreeHelper.GetParent(presenter) is FrameworkElement parent &&
+                 viewer.IsAncestorOf(parent))
         {
             Rect bounds;
             try
             {
                 // The presenter's parent is measured, so the margin set below does not feed back
                 // into the measurement.
-                bounds = o.TransformToAncestor(viewer).TransformBounds(
-                    new Rect(0, 0, o.ActualWidth, o.ActualHeight));
+                bounds = parent.TransformToAncestor(viewer).TransformBounds(
+                    new Rect(0, 0, parent.ActualWidth, parent.ActualHeight));
             }
             catch (InvalidOperationException)
             {

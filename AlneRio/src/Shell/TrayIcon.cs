@@ -290,7 +290,7 @@ namespace AlneRio.Shell
                     // Next run is shown when a schedule exists. The "Ready" line appears only when
                     // there is neither a schedule nor any previous result.
                     if (Scheduler.Shared?.Upcoming() is { } upcoming)
-                        panel.Children.Add(Ui.Secondary(string.Format(Strings.Tray_NextRun, upcoming.Item1.Name, upcoming.Item2.ToString("g", CultureInfo.CurrentCulture)), top: 2));
+                        panel.Children.Add(Ui.Secondary(string.Format(Strings.Tray_NextRun, upcoming.Profile.Name, upcoming.When.ToString("g", CultureInfo.CurrentCulture)), top: 2));
                     else if (model.LastResult is null)
                         panel.Children.Add(Ui.Secondary(Strings.Tray_Ready));
                 }

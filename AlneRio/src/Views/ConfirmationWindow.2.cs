@@ -47,7 +47,7 @@ public sealed class ConfirmationWindow : Window
         var body = new StackPanel { Margin = new Thickness(24, 20, 24, 16) };
 
         var heading = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        heading.Children.Add(Ui.Icon("\uE7BA", 26, "SystemFillColorCautionBrush"));
+        heading.Children.Add(Ui.Icon(Ui.GlyphWarning, 26, "SystemFillColorCautionBrush"));
         var headingText = Ui.Title(Strings.Confirm_Heading);
         headingText.Margin = new Thickness(12, 0, 0, 0);
         heading.Children.Add(headingText);
@@ -86,10 +86,10 @@ public sealed class ConfirmationWindow : Window
             body.Children.Add(list);
             // The count comes from the plan summary rather than the list, so the note appears only
             // when the rows were capped, e.g. "500 of 1,240".
-            var nMore = analysis.Plan.Summary.ItemsToArchive;
-            if (nMore > files.Count)
+            var total = analysis.Plan.Summary.ItemsToArchive;
+            if (total > files.Count)
             {
-                body.Children.Add(Secondary(string.Format(Strings.Confirm_ShowingFirst, files.Count, nMore),
+                body.Children.Add(Secondary(string.Format(Strings.Confirm_ShowingFirst, files.Count, total),
                     0, 2));
             }
         }

@@ -60,7 +60,7 @@ public sealed class ConfirmationWindow : Window
         var content = new StackPanel { Margin = new(24, 20, 24, 16) };
 
         var heading = new StackPanel { Orientation = Orientation.Horizontal };
-        heading.Children.Add(Ui.Icon("\uE7BA", 26, "SystemFillColorCautionBrush"));
+        heading.Children.Add(Ui.Icon(Ui.GlyphWarning, 26, "SystemFillColorCautionBrush"));
         var title = Ui.Title(Strings.Confirm_Heading, 22);
         title.Margin = new(12, 0, 0, 0);
         heading.Children.Add(title);
@@ -97,9 +97,9 @@ public sealed class ConfirmationWindow : Window
             }
             content.Children.Add(rows);
             // Notes the overflow when the summary counts more, e.g. 500 shown of 1200.
-            var unshown = analysis.Plan.Summary.ItemsToArchive;
-            if (unshown > archived.Count)
-                content.Children.Add(Ui.Secondary(string.Format(Strings.Confirm_ShowingFirst, archived.Count, unshown), 0, 2));
+            var total = analysis.Plan.Summary.ItemsToArchive;
+            if (total > archived.Count)
+                content.Children.Add(Ui.Secondary(string.Format(Strings.Confirm_ShowingFirst, archived.Count, total), 0, 2));
         }
 
         // Enter confirms, but while a typed word is required the button stays disabled until the

@@ -94,7 +94,7 @@ public sealed class MainWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
         var root = new Grid();
-        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(40) });
+        root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(CompactTitleBar.BarHeight) });
         root.RowDefinitions.Add(new RowDefinition());
         root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(290), MinWidth = 220 });
         root.ColumnDefinitions.Add(new ColumnDefinition());
@@ -287,9 +287,9 @@ public sealed class MainWindow : Window
             // Tags hold the Guid set when the row was made, so this is true only when the rows
             // have the same ids in the same order as the model. A different count also counts as
             // changed. When true, the loop below can index _model.Profiles by row position.
-            var inner = _profiles.Items.Cast<ListBoxItem>().Select(item => (Guid)item.Tag!)
+            var sameRows = _profiles.Items.Cast<ListBoxItem>().Select(item => (Guid)item.Tag!)
                 .SequenceEqual(_model.Profiles.Select(profile => profile.Id));
-            if (!inner)
+            if (!sameRows)
             {
                 var focused = _profiles.IsKeyboardFocusWithin;
                 _profiles.Items.Clear();
@@ -311,18 +311,18 @@ public sealed class MainWindow : Window
             {
                 var profile = _model.Profiles[i];
                 var item = items[i];
-                var state = string.Format(Strings.Main_ProfileSpoken, profile.Name, SyncModeText.DisplayName(profile.Mode),
+                var spoken = string.Format(Strings.Main_ProfileSpoken, profile.Name, SyncModeText.DisplayName(profile.Mode),
                     (profile.LastResult is { } outcome ? SyncRunOutcomeText.DisplayName(outcome) : null) ?? Strings.Main_NeverRunSpoken);
                 // The cache key for one row is everything the row shows: name, result, subtitle,
                 // schedule line and spoken text. The subtitle and schedule line hold relative
                 // times, so the one-minute clock tick changes this key and redraws only the rows
                 // whose wording moved.
-                var rendering = string.Join("\n", profile.Name, profile.LastResult?.ToString() ?? "", Subtitle(profile), ScheduleLine(profile) ?? "", state);
+                var rendering = string.Join("\n", profile.Name, profile.LastResult?.ToString() ?? "", Subtitle(profile), ScheduleLine(profile) ?? "", spoken);
                 // An untouched row keeps its content and automation name.
                 if (!_shownRows.TryGetValue(profile.Id, out var shown) || shown != rendering)
                 {
                     item.Content = ProfileRow(profile);
-                    AutomationProperties.SetName(item, state);
+                    AutomationProperties.SetName(item, spoken);
                     _shownRows[profile.Id] = rendering;
                 }
                 // The selection is only set when it differs. Because _rebuildingList is set, the
@@ -361,10 +361,10 @@ public sealed class MainWindow : Window
             var icon = Ui.Icon("\uE823", 11, "TextFillColorSecondaryBrush");
             icon.Margin = new Thickness(0, 0, 4, 0);
             stamp.Children.Add(icon);
-            var text2 = Ui.Secondary(schedule, 0, 0);
-            text2.TextWrapping = TextWrapping.NoWrap;
-            text2.TextTrimming = TextTrimming.CharacterEllipsis;
-            stamp.Children.Add(text2);
+            var scheduleText = Ui.Secondary(schedule, 0, 0);
+            scheduleText.TextWrapping = TextWrapping.NoWrap;
+            scheduleText.TextTrimming = TextTrimming.CharacterEllipsis;
+            stamp.Children.Add(scheduleText);
             text.Children.Add(stamp);
         }
 
@@ -577,7 +577,7 @@ public sealed class MainWindow : Window
 
         var more = new Button { Content = "\uE712", ToolTip = Strings.Main_More, Margin = new Thickness(4, 0, 0, 0) };
         more.SetResourceReference(StyleProperty, "GlyphButton");
-        more.Height = 32;
+        more.Height = CompactTitleBar.ItemHeight;
         AutomationProperties.SetName(more, Strings.Main_More);
         // The menu is built anew on each click, so its enabled states match the selection at that
         // moment.
@@ -626,7 +626,7 @@ public sealed class MainWindow : Window
         button.Opacity = enabled ? 1 : 0.45;
         button.Margin = new Thickness(0, 0, 6, 0);
         button.Padding = new Thickness(10, 5, 12, 6);
-        button.Height = 32;
+        button.Height = CompactTitleBar.ItemHeight;
         // With a shortcut, the tooltip appends it to the tip, or to the title when there is no
         // tip. For example, Synchronize with no tip reads "<title> (Ctrl+Enter)".
         button.ToolTip = shortcut is null ? tip : (tip ?? title) + " (" + shortcut + ")";
