@@ -72,9 +72,9 @@ public static class AppIcons
             pen.LineJoin = Drawing.Drawing2D.LineJoin.Round;
             // Drawn in the mark's 32-unit box, scaled to the icon and turned about its centre.
             graphics.ScaleTransform(size / 32f, size / 32f);
-            graphics.TranslateTransform(16, 16);
+            graphics.TranslateTransform((float)Centre, (float)Centre);
             graphics.RotateTransform((frame ?? 0) * FrameTurn);
-            graphics.TranslateTransform(-16, -16);
+            graphics.TranslateTransform(-(float)Centre, -(float)Centre);
             foreach (var (from, to) in Arcs)
             {
                 var box = (float)(Centre - Radius);

@@ -139,7 +139,7 @@ internal sealed class InstallationSection : StackPanel
 	internal void OpenReview()
 	{
 		if (Id is { } id)
-			_open(WebReview.Address("sync", AppLanguage.Code, id));
+			_open(WebReview.Address(WebReview.Page, AppLanguage.Code, id));
 	}
 
 	private void ShowCopied(bool copied)

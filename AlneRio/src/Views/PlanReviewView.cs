@@ -96,16 +96,16 @@ internal static class PlanReviewView
         }
 
         // The same conditions as the window's own Synchronize command; the model checks them again.
-        var synchronize = Ui.Button(Strings.Main_Synchronize, model.Synchronize, "\uE895", primary: true);
+        var synchronize = Ui.Button(Strings.Main_Synchronize, model.Synchronize, Ui.GlyphSync, primary: true);
         synchronize.IsEnabled = summary.HasWork && !decision.IsBlocked && !model.IsBusy && !model.IsConfirming;
         synchronize.ToolTip = summary.ItemsToArchive > 0
             ? string.Format(Strings.Plan_SynchronizeArchiveTip, DetailViews.Fmt(summary.ItemsToArchive))
             : Strings.Plan_SynchronizeTip;
         // Analyze clears the plan itself before it starts again.
-        var again = Ui.Button(Strings.Plan_AnalyzeAgain, model.Analyze, "\uE72C");
+        var again = Ui.Button(Strings.Plan_AnalyzeAgain, model.Analyze, Ui.GlyphRefresh);
         again.IsEnabled = profile.IsRunnable && !model.IsBusy;
         // Clearing also resets the progress and the log, which a busy run of another profile uses.
-        var discard = Ui.Button(Strings.Plan_Discard, model.ClearAnalysis, "\uE711");
+        var discard = Ui.Button(Strings.Plan_Discard, model.ClearAnalysis, Ui.GlyphCancel);
         discard.IsEnabled = !model.IsBusy;
         var actions = Ui.Buttons(synchronize, again, discard);
         actions.Margin = new Thickness(0, 12, 0, 12);

@@ -327,7 +327,7 @@ public sealed class ProfileEditorWindow : Window
         }
         var button = Ui.Button(Strings.Editor_Choose, () => ChooseFolder(role));
         AutomationProperties.SetName(button, role == EndpointRole.Source ? Strings.Editor_ChooseSource : Strings.Editor_ChooseDestination);
-        return Ui.Row(label, detail, button, role == EndpointRole.Source ? "\uE898" : "\uE896");
+        return Ui.Row(label, detail, button, role == EndpointRole.Source ? Ui.GlyphUpload : Ui.GlyphDownload);
     }
 
     private void ChooseFolder(EndpointRole role)
@@ -497,7 +497,7 @@ public sealed class ProfileEditorWindow : Window
             Grid.SetColumn(caseSensitive, 3);
             grid.Children.Add(caseSensitive);
 
-            var remove = new Button { Content = "\uE74D", ToolTip = Strings.Editor_RuleRemove };
+            var remove = new Button { Content = Ui.GlyphDelete, ToolTip = Strings.Editor_RuleRemove };
             remove.SetResourceReference(StyleProperty, "GlyphButton");
             AutomationProperties.SetName(remove, Strings.Editor_RuleRemove);
             remove.Click += (_, _) => { _draft.ExclusionRules.Remove(rule); Rebuild(); };
@@ -536,7 +536,7 @@ public sealed class ProfileEditorWindow : Window
         AutomationProperties.SetName(newValue, Strings.Editor_NewRuleValue);
         // The click is wired separately so that Add, a local function, is reachable from both the
         // button and the Enter key.
-        var add = Ui.Button(Strings.Editor_AddRule, () => { }, "\uE710");
+        var add = Ui.Button(Strings.Editor_AddRule, () => { }, Ui.GlyphAdd);
         add.Click += (_, _) => Add();
         newValue.KeyDown += (_, e) => { if (e.Key == Key.Enter) { Add(); e.Handled = true; } };
         addGrid.Children.Add(kindChoice);

@@ -45,10 +45,10 @@ public static class SettingsPanelHost
 
     static string Glyph(SettingsSection section) => section switch
     {
-        SettingsSection.General => "\uE713",    // Settings (gear)
+        SettingsSection.General => Ui.GlyphSettings,
         SettingsSection.NewProfiles => "\uE8F4", // FolderOpen
-        SettingsSection.RunLogs => "\uE8A5",    // Page
-        _ => "\uE946",                          // Info
+        SettingsSection.RunLogs => Ui.GlyphDocument,
+        _ => Ui.GlyphInfo,
     };
 
     internal static SettingsPanel CreatePanel(Window owner)
@@ -178,7 +178,7 @@ public static class SettingsPanelHost
     {
         var atomicity = Ui.Text(Strings.About_AtomicityText, 13, inset: true);
         // A muted label for this footnote.
-        atomicity.SetResourceReference(TextBlock.ForegroundProperty, "SetText2");
+        atomicity.SetResourceReference(TextBlock.ForegroundProperty, SettingsPalette.Text2);
         atomicity.Margin = new Thickness(0, 12, 0, 12);
 
         return SettingsParts.Page(

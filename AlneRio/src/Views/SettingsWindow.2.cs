@@ -147,10 +147,10 @@ public sealed class SettingsWindow : Window
 
     static string Glyph(SettingsSection section) => section switch
     {
-        SettingsSection.General => "\uE713",
+        SettingsSection.General => Ui.GlyphSettings,
         SettingsSection.NewProfiles => "\uE8F4",
-        SettingsSection.RunLogs => "\uE8A5",
-        _ => "\uE946",
+        SettingsSection.RunLogs => Ui.GlyphDocument,
+        _ => Ui.GlyphInfo,
     };
 
     /// <summary>The app's name and version at the foot of the sidebar.</summary>

@@ -36,7 +36,7 @@ internal sealed class SyncSettingsSection : StackPanel
     private readonly Func<Window, bool?> _ask;
     private readonly Func<DateTimeOffset> _now;
     private readonly ContentControl _folder = new() { Focusable = false, Margin = new Thickness(0, 2, 0, 0) };
-    private readonly TextBlock _statusIcon = Ui.Icon("\uE73E", 12);
+    private readonly TextBlock _statusIcon = Ui.Icon(Ui.GlyphSuccess, 12);
     private readonly TextBlock _statusText = Ui.Secondary("");
     // What the folder row showed last - its content is rebuilt only when that changes. Sentinel,
     // never a path, so null can be "nothing chosen" and any real first state still draws.
@@ -69,15 +69,15 @@ internal sealed class SyncSettingsSection : StackPanel
         AutomationProperties.SetName(KeepSwitch, Strings.SettingsSync_Keep);
         ChooseButton = Ui.Button(Strings.SettingsSync_Choose, ChooseFolder);
         AutomationProperties.SetName(ChooseButton, $"{Strings.SettingsSync_Folder}: {Strings.SettingsSync_Choose}");
-        SyncNowButton = Ui.Button(Strings.SettingsSync_SyncNow, () => _engine.SyncNow(), "\uE895");
+        SyncNowButton = Ui.Button(Strings.SettingsSync_SyncNow, () => _engine.SyncNow(), Ui.GlyphSync);
         SyncNowButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         SyncNowButton.Margin = new Thickness(0, 10, 0, 0);
 
-        var folder = Ui.Row(Strings.SettingsSync_Folder, null, ChooseButton, "\uE8B7");
+        var folder = Ui.Row(Strings.SettingsSync_Folder, null, ChooseButton, Ui.GlyphFolder);
         // The path hangs under its title, the way a preference's explanation does - so the row's own
         // label column has to be reachable. Ui.Row keeps it as the body panel's first child; nothing
         // else is added here, so that is settled rather than guessed.
-        var folderBody = (StackPanel)((System.Windows.Controls.Panel)folder).Children[0];
+        var folderBody = (StackPanel)folder.Children[0];
         _folder.Margin = new Thickness(Ui.SettingsLook ? 0 : 28, 2, 0, 0);
         folderBody.Children.Add(_folder);
 
@@ -185,12 +185,12 @@ internal sealed class SyncSettingsSection : StackPanel
         DateTimeOffset? lastSynced, DateTimeOffset now) => status switch
         {
             SettingsSyncStatus.Synced when lastSynced is { } synced =>
-                ("\uE73E", "SystemFillColorSuccessBrush", LastSynced(synced, now)),
+                (Ui.GlyphSuccess, "SystemFillColorSuccessBrush", LastSynced(synced, now)),
             SettingsSyncStatus.Waiting =>
-                ("\uE823", "TextFillColorSecondaryBrush", Strings.SettingsSync_Waiting),
+                (Ui.GlyphClock, "TextFillColorSecondaryBrush", Strings.SettingsSync_Waiting),
             SettingsSyncStatus.Unreadable =>
-                ("\uE7BA", "SystemFillColorCautionBrush", Strings.SettingsSync_CannotRead),
-            _ => ("\uE73E", "TextFillColorSecondaryBrush", ""),
+                (Ui.GlyphWarning, "SystemFillColorCautionBrush", Strings.SettingsSync_CannotRead),
+            _ => (Ui.GlyphSuccess, "TextFillColorSecondaryBrush", ""),
         };
 
     public static string LastSynced(DateTimeOffset when, DateTimeOffset now)
