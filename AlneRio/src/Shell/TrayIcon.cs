@@ -322,28 +322,28 @@ namespace AlneRio.Shell
             // While busy, Cancel replaces Analyze and Synchronize, so a second run cannot be
             // started from the tray.
             if (model.IsBusy)
-                menu.Items.Add(Item(Strings.Common_Cancel, "\uE711", model.Cancel));
+                menu.Items.Add(Item(Strings.Common_Cancel, Ui.GlyphCancel, model.Cancel));
             else
             {
-                menu.Items.Add(Item(Strings.Main_Analyze, "\uE721", () =>
+                menu.Items.Add(Item(Strings.Main_Analyze, Ui.GlyphSearch, () =>
                 {
                     MainWindow.ShowSingle();
                     model.Analyze();
                 }, enabled: model.SelectedProfile is { IsRunnable: true }));
-                menu.Items.Add(Item(Strings.Main_Synchronize, "\uE895", () =>
+                menu.Items.Add(Item(Strings.Main_Synchronize, Ui.GlyphSync, () =>
                 {
                     MainWindow.ShowSingle();
                     model.Synchronize();
                 }, enabled: model.AnalysisIsForSelection));
             }
             menu.Items.Add(Separator());
-            menu.Items.Add(Item(Strings.Main_Tools, "\uE90F", () => MainWindow.OpenTools?.Invoke()));
-            menu.Items.Add(Item(Strings.Main_Settings, "\uE713", () => SettingsPanelHost.Show()));
-            menu.Items.Add(Item(Strings.Main_About, "\uE946", AboutWindow.ShowSingle));
+            menu.Items.Add(Item(Strings.Main_Tools, Ui.GlyphTools, () => MainWindow.OpenTools?.Invoke()));
+            menu.Items.Add(Item(Strings.Main_Settings, Ui.GlyphSettings, () => SettingsPanelHost.Show()));
+            menu.Items.Add(Item(Strings.Main_About, Ui.GlyphInfo, AboutWindow.ShowSingle));
             // The update and review entries appear only when their providers are set and return a
             // value.
-            if (UpdateCommand?.Invoke() is { } u) menu.Items.Add(Item(u.title, "\uE896", u.action));
-            if (ReviewCommand?.Invoke() is { } rv) menu.Items.Add(Item(rv.title, "\uE734", rv.action, rv.enabled));
+            if (UpdateCommand?.Invoke() is { } u) menu.Items.Add(Item(u.title, Ui.GlyphDownload, u.action));
+            if (ReviewCommand?.Invoke() is { } rv) menu.Items.Add(Item(rv.title, Ui.GlyphReview, rv.action, rv.enabled));
             menu.Items.Add(Separator());
             menu.Items.Add(Item(Strings.Tray_Quit, "\uE7E8", App.Quit));
             return (menu, () => { model.ProgressChanged -= refresh; model.Changed -= refresh; });

@@ -30,8 +30,8 @@ internal static class DetailViews {
 
         // The volumes are passed with a null-forgiving mark, but Endpoint reads them with ?. and
         // shows the drive line only for a non-empty volume name.
-        stack.Children.Add(Endpoint(Strings.Common_Source, "\uE898", profile.SourcePath, profile.SourceVolume!, Strings.Detail_NoSource));
-        stack.Children.Add(Endpoint(Strings.Common_Destination, "\uE896", profile.DestinationPath, profile.DestinationVolume!, Strings.Detail_NoDestination));
+        stack.Children.Add(Endpoint(Strings.Common_Source, Ui.GlyphUpload, profile.SourcePath, profile.SourceVolume!, Strings.Detail_NoSource));
+        stack.Children.Add(Endpoint(Strings.Common_Destination, Ui.GlyphDownload, profile.DestinationPath, profile.DestinationVolume!, Strings.Detail_NoDestination));
 
         var facts = new WrapPanel { Margin = new Thickness(0, 14, 0, 0) };
         facts.Children.Add(Ui.Chip(Strings.Detail_Durability, DurabilityText.DisplayName(profile.Durability)));
@@ -130,7 +130,7 @@ internal static class DetailViews {
             stack.Children.Add(Ui.Spacer(16));
         }
 
-        var analyze = Ui.Button(Strings.Main_Analyze, model.Analyze, "\uE721", primary: true);
+        var analyze = Ui.Button(Strings.Main_Analyze, model.Analyze, Ui.GlyphSearch, primary: true);
         // Disabled while any profile runs, not only this one, since the model's busy flag is
         // shared across profiles.
         analyze.IsEnabled = profile.IsRunnable && !model.IsBusy;
@@ -357,10 +357,10 @@ internal static class DetailViews {
                 var row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
 
                 var (glyph, brush) = entry.Kind switch {
-                    AppModel.ActivityKind.Success => ("\uE73E", "SystemFillColorSuccessBrush"),
-                    AppModel.ActivityKind.Warning => ("\uE7BA", "SystemFillColorCautionBrush"),
-                    AppModel.ActivityKind.Error => ("\uEA39", "SystemFillColorCriticalBrush"),
-                    _ => ("\uE946", "TextFillColorSecondaryBrush"),
+                    AppModel.ActivityKind.Success => (Ui.GlyphSuccess, "SystemFillColorSuccessBrush"),
+                    AppModel.ActivityKind.Warning => (Ui.GlyphWarning, "SystemFillColorCautionBrush"),
+                    AppModel.ActivityKind.Error => (Ui.GlyphError, "SystemFillColorCriticalBrush"),
+                    _ => (Ui.GlyphInfo, "TextFillColorSecondaryBrush"),
                 };
                 var icon = Ui.Icon(glyph, 11, brush);
                 icon.VerticalAlignment = VerticalAlignment.Top;
@@ -491,15 +491,15 @@ internal static class DetailViews {
         }
 
         var actions = Ui.Buttons(
-            Ui.Button(Strings.Main_ShowDestination, model.ShowDestinationInExplorer, "\uE8B7"),
-            Ui.Button(Strings.Detail_OpenLog, model.OpenRunLog, "\uE8A5"),
+            Ui.Button(Strings.Main_ShowDestination, model.ShowDestinationInExplorer, Ui.GlyphFolder),
+            Ui.Button(Strings.Detail_OpenLog, model.OpenRunLog, Ui.GlyphDocument),
             Ui.Button(Strings.Detail_CopySummary, () => {
                 // Setting the clipboard can throw a COMException while another process holds it;
                 // the click then does nothing instead of taking the app down.
                 try { System.Windows.Clipboard.SetText(model.CopyableSummary()); }
                 catch (System.Runtime.InteropServices.COMException) { /* the clipboard is briefly unavailable */ }
-            }, "\uE8C8"),
-            Ui.Button(Strings.Detail_RunAgain, () => { model.ClearAnalysis(); model.Analyze(); }, "\uE72C", primary: true));
+            }, Ui.GlyphCopy),
+            Ui.Button(Strings.Detail_RunAgain, () => { model.ClearAnalysis(); model.Analyze(); }, Ui.GlyphRefresh, primary: true));
         actions.Margin = new Thickness(0, 20, 0, 0);
         stack.Children.Add(actions);
 

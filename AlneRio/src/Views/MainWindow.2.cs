@@ -192,7 +192,7 @@ public sealed class MainWindow : Window
         var header = new DockPanel { Margin = new Thickness(8, 4, 4, 8) };
         var addProfile = new Button
         {
-            Content = "\uE710",
+            Content = Ui.GlyphAdd,
             ToolTip = Strings.Main_NewProfileTip,      // the Ctrl+N teaching label kept
         };
         addProfile.SetResourceReference(StyleProperty, "GlyphButton");
@@ -341,7 +341,7 @@ public sealed class MainWindow : Window
         {
             // The schedule line with its clock glyph.
             var scheduleLine = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 0) };
-            var clock = Ui.Icon("\uE823", 11, "TextFillColorSecondaryBrush");
+            var clock = Ui.Icon(Ui.GlyphClock, 11, "TextFillColorSecondaryBrush");
             clock.Margin = new Thickness(0, 0, 4, 0);
             scheduleLine.Children.Add(clock);
             var scheduleText = Ui.Secondary(next, 0, 0);
@@ -405,11 +405,11 @@ public sealed class MainWindow : Window
     {
         Items =
         {
-            MenuItem(Strings.Main_Edit, edit, glyph: "\uE70F"),
+            MenuItem(Strings.Main_Edit, edit, glyph: Ui.GlyphEdit),
             MenuItem(Strings.Main_Rename, rename),
-            MenuItem(Strings.Main_Duplicate, duplicate, glyph: "\uE8C8"),
+            MenuItem(Strings.Main_Duplicate, duplicate, glyph: Ui.GlyphCopy),
             new Separator(),
-            MenuItem(Strings.Main_Delete, delete, glyph: "\uE74D"),
+            MenuItem(Strings.Main_Delete, delete, glyph: Ui.GlyphDelete),
         },
     };
 
@@ -527,20 +527,20 @@ public sealed class MainWindow : Window
         _commands.Children.Clear();
         if (busy)
         {
-            _commands.Children.Add(CommandButton(Strings.Common_Cancel, "\uE711", _model.Cancel, true, Strings.Main_CancelTip));
+            _commands.Children.Add(CommandButton(Strings.Common_Cancel, Ui.GlyphCancel, _model.Cancel, true, Strings.Main_CancelTip));
         }
         else
         {
-            _commands.Children.Add(CommandButton(Strings.Main_Analyze, "\uE721", _model.Analyze, canRun, Strings.Main_AnalyzeTip, "F5"));
+            _commands.Children.Add(CommandButton(Strings.Main_Analyze, Ui.GlyphSearch, _model.Analyze, canRun, Strings.Main_AnalyzeTip, "F5"));
         }
-        _commands.Children.Add(CommandButton(Strings.Main_Synchronize, "\uE895", _model.Synchronize, canSync, null, "Ctrl+Enter"));
-        _commands.Children.Add(CommandButton(Strings.Main_EditProfile, "\uE70F", EditProfile, canEdit, null, "Ctrl+E"));
-        _commands.Children.Add(CommandButton(Strings.Main_Tools, "\uE90F", () => OpenTools?.Invoke(), true, null, "Ctrl+Shift+T"));
+        _commands.Children.Add(CommandButton(Strings.Main_Synchronize, Ui.GlyphSync, _model.Synchronize, canSync, null, "Ctrl+Enter"));
+        _commands.Children.Add(CommandButton(Strings.Main_EditProfile, Ui.GlyphEdit, EditProfile, canEdit, null, "Ctrl+E"));
+        _commands.Children.Add(CommandButton(Strings.Main_Tools, Ui.GlyphTools, () => OpenTools?.Invoke(), true, null, "Ctrl+Shift+T"));
 
         // The Main_More string is the tooltip and the accessible name of the glyph button.
         var more = new Button
         {
-            Content = "\uE712",
+            Content = Ui.GlyphMore,
             ToolTip = Strings.Main_More,
             Margin = new Thickness(4, 0, 0, 0),
         };
@@ -561,19 +561,19 @@ public sealed class MainWindow : Window
             PlacementTarget = more, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom,
             Items =
             {
-                MenuItem(Strings.Main_ShowDestination, model.ShowDestinationInExplorer, glyph: "\uE8B7", enabled: model.SelectedProfile?.DestinationPath?.Length > 0),
-                MenuItem(Strings.Main_OpenRunLog, model.OpenRunLog, glyph: "\uE8A5", enabled: model.HasRunLog),
+                MenuItem(Strings.Main_ShowDestination, model.ShowDestinationInExplorer, glyph: Ui.GlyphFolder, enabled: model.SelectedProfile?.DestinationPath?.Length > 0),
+                MenuItem(Strings.Main_OpenRunLog, model.OpenRunLog, glyph: Ui.GlyphDocument, enabled: model.HasRunLog),
                 new Separator(),
-                MenuItem(Strings.Main_Settings, () => SettingsWindow.ShowSingle(), glyph: "\uE713"),
-                MenuItem(Strings.Main_About, AboutWindow.ShowSingle, glyph: "\uE946"),
+                MenuItem(Strings.Main_Settings, () => SettingsWindow.ShowSingle(), glyph: Ui.GlyphSettings),
+                MenuItem(Strings.Main_About, AboutWindow.ShowSingle, glyph: Ui.GlyphInfo),
             },
         };
         // These providers are read each time a menu opens, so the entries reflect the current
         // state, and an absent provider or a null result adds nothing.
         if (UpdateCommand?.Invoke() is { } update)
-            menu.Items.Add(MenuItem(update.Title, update.Action, glyph: "\uE896"));   // CloudDownload
+            menu.Items.Add(MenuItem(update.Title, update.Action, glyph: Ui.GlyphDownload));
         if (ReviewCommand?.Invoke() is { } review)
-            menu.Items.Add(MenuItem(review.Title, review.Action, glyph: "\uE734", enabled: review.Enabled));   // Accept
+            menu.Items.Add(MenuItem(review.Title, review.Action, glyph: Ui.GlyphReview, enabled: review.Enabled));
         // Shell contributions, appended at the end: the tray menu gets the same entries.
         foreach (var item in ExtraMenuItems?.Invoke() ?? Array.Empty<(string Title, Action Action)>())
             menu.Items.Add(MenuItem(item.Title, item.Action));
@@ -702,7 +702,7 @@ public sealed class MainWindow : Window
         var hint = Ui.Secondary(Strings.Main_EmptyText, 0, 2);
         hint.TextAlignment = TextAlignment.Center; hint.FontSize = 13;
         stack.Children.Add(hint);
-        var create = Ui.Button(Strings.Main_NewProfile, NewProfile, "\uE710", true);
+        var create = Ui.Button(Strings.Main_NewProfile, NewProfile, Ui.GlyphAdd, true);
         create.HorizontalAlignment = HorizontalAlignment.Center;
         create.Margin = new Thickness(0, 18, 0, 0);
         stack.Children.Add(create);

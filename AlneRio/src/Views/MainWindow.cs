@@ -216,7 +216,7 @@ public sealed class MainWindow : Window
 
         var header = new DockPanel { Margin = new Thickness(8, 4, 4, 8) };
 
-        var add = new Button { Content = "\uE710", ToolTip = Strings.Main_NewProfileTip };
+        var add = new Button { Content = Ui.GlyphAdd, ToolTip = Strings.Main_NewProfileTip };
         add.SetResourceReference(StyleProperty, "GlyphButton");
         AutomationProperties.SetName(add, Strings.Main_NewProfile);
         add.Click += (_, _) => NewProfile();
@@ -358,7 +358,7 @@ public sealed class MainWindow : Window
         {
             // The schedule line is the row's marking for an automated profile.
             var stamp = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 1, 0, 0) };
-            var icon = Ui.Icon("\uE823", 11, "TextFillColorSecondaryBrush");
+            var icon = Ui.Icon(Ui.GlyphClock, 11, "TextFillColorSecondaryBrush");
             icon.Margin = new Thickness(0, 0, 4, 0);
             stamp.Children.Add(icon);
             var scheduleText = Ui.Secondary(schedule, 0, 0);
@@ -442,11 +442,11 @@ public sealed class MainWindow : Window
     internal static ContextMenu ProfileMenu(Action edit, Action rename, Action duplicate, Action delete)
     {
         var menu = new ContextMenu();
-        menu.Items.Add(MenuItem(Strings.Main_Edit, edit, "\uE70F"));
+        menu.Items.Add(MenuItem(Strings.Main_Edit, edit, Ui.GlyphEdit));
         menu.Items.Add(MenuItem(Strings.Main_Rename, rename));
-        menu.Items.Add(MenuItem(Strings.Main_Duplicate, duplicate, "\uE8C8"));
+        menu.Items.Add(MenuItem(Strings.Main_Duplicate, duplicate, Ui.GlyphCopy));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuItem(Strings.Main_Delete, delete, "\uE74D"));
+        menu.Items.Add(MenuItem(Strings.Main_Delete, delete, Ui.GlyphDelete));
         return menu;
     }
 
@@ -565,17 +565,17 @@ public sealed class MainWindow : Window
 
         if (busy)
         {
-            _commands.Children.Add(CommandButton(Strings.Common_Cancel, "\uE711", _model.Cancel, true, Strings.Main_CancelTip));
+            _commands.Children.Add(CommandButton(Strings.Common_Cancel, Ui.GlyphCancel, _model.Cancel, true, Strings.Main_CancelTip));
         }
         else
         {
-            _commands.Children.Add(CommandButton(Strings.Main_Analyze, "\uE721", () => _model.Analyze(), canRun, Strings.Main_AnalyzeTip, "F5"));
+            _commands.Children.Add(CommandButton(Strings.Main_Analyze, Ui.GlyphSearch, () => _model.Analyze(), canRun, Strings.Main_AnalyzeTip, "F5"));
         }
-        _commands.Children.Add(CommandButton(Strings.Main_Synchronize, "\uE895", () => _model.Synchronize(), hasPlan, shortcut: "Ctrl+Enter"));
-        _commands.Children.Add(CommandButton(Strings.Main_EditProfile, "\uE70F", EditProfile, enabled, shortcut: "Ctrl+E"));
-        _commands.Children.Add(CommandButton(Strings.Main_Tools, "\uE90F", () => OpenTools?.Invoke(), true, shortcut: "Ctrl+Shift+T"));
+        _commands.Children.Add(CommandButton(Strings.Main_Synchronize, Ui.GlyphSync, () => _model.Synchronize(), hasPlan, shortcut: "Ctrl+Enter"));
+        _commands.Children.Add(CommandButton(Strings.Main_EditProfile, Ui.GlyphEdit, EditProfile, enabled, shortcut: "Ctrl+E"));
+        _commands.Children.Add(CommandButton(Strings.Main_Tools, Ui.GlyphTools, () => OpenTools?.Invoke(), true, shortcut: "Ctrl+Shift+T"));
 
-        var more = new Button { Content = "\uE712", ToolTip = Strings.Main_More, Margin = new Thickness(4, 0, 0, 0) };
+        var more = new Button { Content = Ui.GlyphMore, ToolTip = Strings.Main_More, Margin = new Thickness(4, 0, 0, 0) };
         more.SetResourceReference(StyleProperty, "GlyphButton");
         more.Height = CompactTitleBar.ItemHeight;
         AutomationProperties.SetName(more, Strings.Main_More);
@@ -593,15 +593,15 @@ public sealed class MainWindow : Window
     {
         var menu = new ContextMenu { PlacementTarget = more, Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom };
         // Enabled only when the selected profile has a non-empty destination path.
-        menu.Items.Add(MenuItem(Strings.Main_ShowDestination, model.ShowDestinationInExplorer, "\uE8B7", model.SelectedProfile?.DestinationPath is { Length: > 0 }));
-        menu.Items.Add(MenuItem(Strings.Main_OpenRunLog, model.OpenRunLog, "\uE8A5", model.HasRunLog));
+        menu.Items.Add(MenuItem(Strings.Main_ShowDestination, model.ShowDestinationInExplorer, Ui.GlyphFolder, model.SelectedProfile?.DestinationPath is { Length: > 0 }));
+        menu.Items.Add(MenuItem(Strings.Main_OpenRunLog, model.OpenRunLog, Ui.GlyphDocument, model.HasRunLog));
         menu.Items.Add(new Separator());
-        menu.Items.Add(MenuItem(Strings.Main_Settings, () => SettingsPanelHost.Show(), "\uE713"));
-        menu.Items.Add(MenuItem(Strings.Main_About, AboutWindow.ShowSingle, "\uE946"));
+        menu.Items.Add(MenuItem(Strings.Main_Settings, () => SettingsPanelHost.Show(), Ui.GlyphSettings));
+        menu.Items.Add(MenuItem(Strings.Main_About, AboutWindow.ShowSingle, Ui.GlyphInfo));
         if (UpdateCommand?.Invoke() is { } updateRow)
-            menu.Items.Add(MenuItem(updateRow.Title, updateRow.Action, "\uE896"));
+            menu.Items.Add(MenuItem(updateRow.Title, updateRow.Action, Ui.GlyphDownload));
         if (ReviewCommand?.Invoke() is { } reviewRow)
-            menu.Items.Add(MenuItem(reviewRow.Title, reviewRow.Action, "\uE734", reviewRow.Enabled));
+            menu.Items.Add(MenuItem(reviewRow.Title, reviewRow.Action, Ui.GlyphReview, reviewRow.Enabled));
         if (IdeaCommand?.Invoke() is { } ideaRow)
             menu.Items.Add(MenuItem(ideaRow.Title, ideaRow.Action, "\uE82F"));
         // With no registered extras, nothing is added.
@@ -733,7 +733,7 @@ public sealed class MainWindow : Window
         hint.TextAlignment = TextAlignment.Center;
         hint.FontSize = 13;
         panel.Children.Add(hint);
-        var create = Ui.Button(Strings.Main_NewProfile, NewProfile, "\uE710", primary: true);
+        var create = Ui.Button(Strings.Main_NewProfile, NewProfile, Ui.GlyphAdd, primary: true);
         create.HorizontalAlignment = HorizontalAlignment.Center;
         create.Margin = new Thickness(0, 18, 0, 0);
         panel.Children.Add(create);
