@@ -6,7 +6,7 @@ namespace AlneRio.Foundation;
 public static class AppLanguage
 {
     /// <summary>Each language's code and its name in that language. Only English ships: there are no satellite resources.</summary>
-    public static IReadOnlyList<(string Code, string Nation)> Languages { get; } = [("en", "English")];
+    public static IReadOnlyList<(string Code, string NativeName)> Languages { get; } = [("en", "English")];
 
     /// <summary>The language in effect: the chosen one once <see cref="Apply"/> ran, else Windows' own.</summary>
     public static string Code => CultureInfo.CurrentUICulture.Name;

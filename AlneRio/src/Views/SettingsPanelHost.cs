@@ -136,7 +136,7 @@ public static class SettingsPanelHost
         // The empty value stands for following Windows. The other entries pair a display name with
         // a language value.
         var languageSelection = new List<(string, string)> { (Strings.Settings_LanguageWindows, "") };
-        languageSelection.AddRange(AppLanguage.Languages.Select(l => (l.Nation, l.Code)));
+        languageSelection.AddRange(AppLanguage.Languages.Select(l => (l.NativeName, l.Code)));
         var restart = Ui.Row(Strings.Settings_LanguageRestartNote, null,
             SettingsParts.Button(Strings.Settings_LanguageRestart, () => Restart(owner)));
         // Hidden at first because the choice starts at startedWith.

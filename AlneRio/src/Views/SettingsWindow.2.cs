@@ -205,7 +205,7 @@ public sealed class SettingsWindow : Window
         // An empty code stands for the system language and is saved as null rather than as an
         // empty string.
         var choices = new List<(string Label, string Code)> { (Strings.Settings_LanguageWindows, "") };
-        choices.AddRange(AppLanguage.Languages.Select(l => (l.Item2, l.Item1)));
+        choices.AddRange(AppLanguage.Languages.Select(l => (l.NativeName, l.Code)));
         var restart = Ui.Row(Strings.Settings_LanguageRestartNote, null, Ui.Button(Strings.Settings_LanguageRestart, Restart));
         restart.Visibility = Visibility.Collapsed;
         var language = Ui.Choice(choices, startedWith, chosen =>
